@@ -1,0 +1,13 @@
+namespace StartScreen
+{
+    /// <summary>
+    /// Ways the Azure DevOps connection may authenticate, or be disconnected.
+    /// </summary>
+    internal enum AzureDevOpsAuthenticationMode
+    {
+        Automatic,
+        VisualStudio,
+        PersonalAccessToken,
+        Disconnected
+    }
+}
