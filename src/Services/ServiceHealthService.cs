@@ -40,7 +40,7 @@ namespace StartScreen.Services
                 // Only the caller's own cancellation propagates. Timeouts, HTTP errors and feed
                 // format errors all yield Unknown. Every failure is logged first.
                 if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested) throw;
-                return new ServiceHealthStatus(ServiceHealthState.Unknown, "Unable to refresh Visual Studio service status. Any previously displayed status is stale. Open the status page for current information.", DateTimeOffset.UtcNow);
+                return new ServiceHealthStatus(ServiceHealthState.Unknown, "Unable to refresh Visual Studio service status. Any previously displayed status is stale. Open the status page for current information.", DateTimeOffset.UtcNow, null);
             }
         }
 
@@ -71,7 +71,7 @@ namespace StartScreen.Services
                 if (hasIncident) affected.Add(name);
             }
 
-            var state = affected.Count > 0 ? ServiceHealthState.Active : ServiceHealthState.Operational;
+            var state = affected.Count > 0 ? ServiceHealthState.Incident : ServiceHealthState.Healthy;
             var detail = affected.Count > 0
                 ? "Affected Visual Studio services: " + string.Join(", ", affected) + "."
                 : "No incidents reported for Visual Studio services. This does not report GitHub public API health.";
