@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using StartScreen.Models;
+using StartScreen.Services;
+using Xunit;
+
+namespace StartScreen.Tests
+{
+    public class GitWorktreeTests
+    {
+        internal static string Git(string directory, string arguments)
+        {
+            var start = new ProcessStartInfo("git", "-c user.name=Test -c user.email=test@example.test -c init.defaultBranch=main " + arguments)
+            {
+                WorkingDirectory = directory, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            using var process = Process.Start(start);
+            var output = process.StandardOutput.ReadToEnd();
+            var error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidOperationException("git " + arguments + " failed: " + error);
+            return output;
+        }
+
+        internal static string CreateRepository(string parent, string name = "repo")
+        {
+            var repository = Path.Combine(parent, name);
+            Directory.CreateDirectory(repository);
+            Git(repository, "init");
+            File.WriteAllText(Path.Combine(repository, "readme.txt"), "hello");
+            Git(repository, "add .");
+            Git(repository, "commit -m first");
+            return repository;
+        }
+
+        [Fact]
+        public async Task ReadAndPrune_ListWorktreesMarkTheCurrentOneAndRemoveMissingOnes()
+        {
+            using var folder = new TempFolder();
+            var repository = CreateRepository(folder.Path);
+            var feature = Path.Combine(folder.Path, "feature");
+            Git(repository, "worktree add -b feature \"" + feature + "\"");
+
+            var fromFeature = await GitWorktreeService.ReadAsync(Path.Combine(feature, "readme.txt"), CancellationToken.None);
+            Assert.Equal(new[] { "main", "feature" }, fromFeature.Select(worktree => worktree.Branch));
+            Assert.Equal(feature, fromFeature.Single(worktree => worktree.IsCurrent).Path);
+            Assert.Equal("feature - feature (current)", fromFeature[1].MenuText);
+
+            Directory.Delete(feature, true);
+            var missing = await GitWorktreeService.ReadAsync(repository, CancellationToken.None);
+            Assert.True(missing[1].IsPrunable);
+            Assert.False(missing[1].CanOpen);
+
+            await GitWorktreeService.PruneAsync(repository, CancellationToken.None);
+            Assert.Single(await GitWorktreeService.ReadAsync(repository, CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task Cache_SharesOneReadPerRepositoryUntilInvalidated()
+        {
+            using var folder = new TempFolder();
+            var repository = CreateRepository(folder.Path);
+            var feature = Path.Combine(folder.Path, "feature");
+            Git(repository, "worktree add -b feature \"" + feature + "\"");
+            var reads = 0;
+            var cache = new GitWorktreeCache((path, token) => { reads++; return GitWorktreeService.ReadAsync(path, token); });
+
+            var main = await cache.GetAsync(repository, CancellationToken.None);
+            var linked = await cache.GetAsync(feature, CancellationToken.None);
+            Assert.Equal(1, reads);
+            Assert.True(main[0].IsCurrent);
+            Assert.True(linked[1].IsCurrent && !linked[0].IsCurrent);
+            Assert.Empty(await cache.GetAsync(folder.Path, CancellationToken.None));
+
+            var generation = cache.Generation;
+            cache.Invalidate();
+            await cache.GetAsync(repository, CancellationToken.None);
+            Assert.Equal(2, reads);
+            Assert.Equal(generation + 1, cache.Generation);
+        }
+
+        [Fact]
+        public void Parse_RefusesIncompleteOutputAndReportsGitFailures()
+        {
+            Assert.Throws<InvalidDataException>(() => GitWorktreeService.Parse("worktree /r\0branch refs/heads/main\0", "/r"));
+            var bare = GitWorktreeService.Parse("worktree /r\0bare\0\0worktree /w\0detached\0locked\0\0", "/w");
+            Assert.Equal("Bare repository", bare[0].BranchLabel);
+            Assert.Equal("detached HEAD - w (current, locked)", bare[1].MenuText);
+            var failure = Assert.Throws<InvalidOperationException>(() => GitWorktreeService.ReadResult(
+                new StartScreen.Helpers.OwnedProcessResult { ExitCode = 128, Error = "fatal: not a git repository", ErrorTruncated = true }, "/r"));
+            Assert.Equal("Git worktree discovery failed. fatal: not a git repository [output truncated]", failure.Message);
+            Assert.Throws<TimeoutException>(() => GitWorktreeService.ReadResult(new StartScreen.Helpers.OwnedProcessResult { TimedOut = true }, "/r"));
+        }
+    }
+}
