@@ -14,9 +14,9 @@ namespace StartScreen.Tests
 {
     public class FeedbackServiceTests
     {
-        private static readonly DateTime Now = new DateTime(2030, 3, 1, 9, 0, 0, DateTimeKind.Utc);
+        internal static readonly DateTime Now = new DateTime(2030, 3, 1, 9, 0, 0, DateTimeKind.Utc);
 
-        private static Task<AccessToken> Token(CancellationToken _) =>
+        internal static Task<AccessToken> Token(CancellationToken _) =>
             Task.FromResult(new AccessToken("token-" + Guid.NewGuid(), new DateTimeOffset(Now).AddDays(1)));
 
         private static string Ticket(long id, long createdBy, bool voted, int type = 0) => JsonSerializer.Serialize(new
@@ -33,7 +33,7 @@ namespace StartScreen.Tests
         });
 
         /// <summary>Developer Community as the service sees it: account 42, activity over two pages.</summary>
-        private static HttpResponseMessage Serve(HttpRequestMessage request)
+        internal static HttpResponseMessage Serve(HttpRequestMessage request)
         {
             var path = request.RequestUri.AbsolutePath;
             if (path.EndsWith("userProperties/metadata")) return StubHandler.Json("{\"Id\":42}");

@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Threading;
+using StartScreen.Models;
+using StartScreen.Models.DevHub;
+using StartScreen.Services;
+using StartScreen.ToolWindows;
+using Xunit;
+
+namespace StartScreen.Tests
+{
+    public class StartScreenViewModelTests
+    {
+        private static readonly DateTimeOffset EventsNow = new DateTimeOffset(2030, 1, 10, 12, 0, 0, TimeSpan.Zero);
+        private readonly JoinableTaskContext _context = new JoinableTaskContext();
+
+        private static Task<ServiceHealthStatus> Healthy(System.Threading.CancellationToken token) =>
+            ServiceHealthService.GetStatusAsync(new HttpClient(new StubHandler(_ => StubHandler.Json(
+                "{\"queriedTimestamp\":\"" + DateTimeOffset.UtcNow.ToString("o") + "\",\"services\":[{\"name\":\"Boards\",\"state\":\"healthy\"}]}"))), token);
+
+        [Fact]
+        public void LoadAsync_FillsEverySectionAndAppliesTheWorkViewsDefaultOnce()
+        {
+            using var folder = new TempFolder();
+            var events = new EventService(new HttpClient(new StubHandler(_ => StubHandler.Json(EventServiceTests.Catalog))), folder.Path, () => EventsNow);
+            var feedback = new FeedbackService(new HttpClient(new StubHandler(FeedbackServiceTests.Serve)), FeedbackServiceTests.Token, () => FeedbackServiceTests.Now);
+            var options = new Options { DevHubDefaultTab = DevHubDefaultTab.Overview };
+            var saves = 0;
+            var viewModel = new StartScreenViewModel(() => _context.Factory, getHealthAsync: Healthy,
+                getCachedFeedbackAsync: feedback.GetCachedTicketsAsync, getFeedbackAsync: feedback.GetTicketsAsync,
+                getEventsAsync: events.GetAsync, loadEventThumbnailsAsync: (items, token) => Task.FromResult(0),
+                getOptionsAsync: () => Task.FromResult(options), saveOptionsAsync: _ => { saves++; return Task.CompletedTask; });
+
+            _context.Factory.Run(viewModel.LoadAsync);
+            _context.Factory.Run(viewModel.LoadAsync);
+
+            Assert.Equal(new HardCodedTipProvider().GetTipOfTheDay(), viewModel.TipOfTheDay);
+            Assert.Equal(ServiceHealthState.Healthy, viewModel.HealthStatus.State);
+            Assert.Equal(new[] { "Recent projects", "DevHub" }, viewModel.WhatsNewAreas.Select(area => area.Area));
+            Assert.Null(viewModel.WhatsNewStatus);
+            Assert.Equal(new long[] { 1, 2 }, viewModel.FeedbackTickets.Select(ticket => ticket.Id));
+            Assert.Null(viewModel.FeedbackStatus);
+            Assert.Equal("Build", viewModel.Events.Events.Single().Name);
+            Assert.Equal(DevHubDefaultTab.Issues, options.DevHubDefaultTab);
+            Assert.True(options.HasAppliedOverviewDefault);
+            Assert.Equal(1, saves);
+        }
+
+        [Fact]
+        public void LoadAsync_LeavesAFailingSectionWithItsMessageAndTheOthersLoaded()
+        {
+            var ticket = new FeedbackTicket { Id = 9, Title = "Cached", Type = FeedbackTicketType.Problem, Url = "https://developercommunity.visualstudio.com/t/9" };
+            var viewModel = new StartScreenViewModel(() => _context.Factory, getHealthAsync: Healthy,
+                getWhatsNewAsync: _ => Task.FromException<WhatsNewContent>(new FileNotFoundException("index.yml")),
+                getCachedFeedbackAsync: _ => Task.FromResult(new FeedbackSnapshot(1, new[] { ticket }, DateTime.UtcNow)),
+                getFeedbackAsync: (force, _) => Task.FromException<FeedbackSnapshot>(force ? new UnauthorizedAccessException() : new HttpRequestException()),
+                getEventsAsync: (force, _) => Task.FromException<EventFeedResult>(new HttpRequestException()),
+                getOptionsAsync: () => Task.FromException<Options>(new InvalidOperationException("no settings store")));
+
+            _context.Factory.Run(viewModel.LoadAsync);
+
+            Assert.Equal(ServiceHealthState.Healthy, viewModel.HealthStatus.State);
+            Assert.Equal("What's New could not be loaded. Reopen the Start Screen to retry.", viewModel.WhatsNewStatus);
+            Assert.Empty(viewModel.WhatsNewAreas);
+            Assert.Same(ticket, viewModel.FeedbackTickets.Single());
+            Assert.Equal("Feedback could not be refreshed. Showing earlier tickets; use Refresh to retry.", viewModel.FeedbackStatus);
+            Assert.True(viewModel.Events.RefreshState.IsUnavailable);
+            Assert.Equal("Events could not be updated. Select Events again or use Refresh to retry.", viewModel.Events.EventsStatus);
+
+            _context.Factory.Run(viewModel.RefreshFeedbackAsync);
+            Assert.StartsWith("Sign in to Visual Studio", viewModel.FeedbackStatus);
+        }
+    }
+}
