@@ -144,5 +144,16 @@ namespace StartScreen
         [Browsable(false)]
         [DefaultValue("")]
         public string ExtendedMruItems { get; set; } = "";
+
+        /// <summary>
+        /// When the feeds last refreshed from the network. It lives for the session and is never
+        /// saved.
+        /// </summary>
+        internal static RefreshTimes CurrentRefresh { get; set; }
+
+        internal sealed class RefreshTimes
+        {
+            public DateTimeOffset? Youtube { get; set; }
+        }
     }
 }

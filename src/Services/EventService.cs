@@ -44,7 +44,7 @@ namespace StartScreen.Services
 
         internal static EventService Instance { get; } = new();
 
-        private static HttpClient CreateClient()
+        internal static HttpClient CreateClient()
         {
             return new HttpClient
             {
@@ -356,7 +356,7 @@ namespace StartScreen.Services
             return BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(url))).Replace("-", string.Empty);
         }
 
-        private static BitmapImage Decode(byte[] bytes)
+        internal static BitmapImage Decode(byte[] bytes)
         {
             var image = new BitmapImage();
             using var stream = new MemoryStream(bytes, false);

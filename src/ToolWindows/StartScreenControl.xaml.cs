@@ -34,6 +34,19 @@ namespace StartScreen.ToolWindows
         private void RefreshEvents_Click(object sender, RoutedEventArgs e) =>
             ViewModel.Events.ActivateTabAsync(force: true).FileAndForget(nameof(StartScreenControl));
 
+        private void RefreshNews_Click(object sender, RoutedEventArgs e) => ViewModel.News.StartRefresh(force: true);
+
+        private void NewsSeen_Click(object sender, RoutedEventArgs e) =>
+            ViewModel.News.MarkBlogsAsSeenAsync().FileAndForget(nameof(StartScreenControl));
+
+        private void PinNews_Click(object sender, RoutedEventArgs e) =>
+            ViewModel.News.ToggleNewsPinAsync(((FrameworkElement)sender).DataContext as NewsPost).FileAndForget(nameof(StartScreenControl));
+
+        private void RefreshVideos_Click(object sender, RoutedEventArgs e) => ViewModel.Videos.StartRefresh(force: true);
+
+        private void VideosSeen_Click(object sender, RoutedEventArgs e) =>
+            ViewModel.Videos.MarkVideosAsSeenAsync().FileAndForget(nameof(StartScreenControl));
+
         /// <summary>Makes a card clickable as a whole, while buttons and links inside it keep their own clicks.</summary>
         private void Card_Loaded(object sender, RoutedEventArgs e)
         {
@@ -61,6 +74,8 @@ namespace StartScreen.ToolWindows
             {
                 case ConferenceEvent conference: OpenUrl(conference.Url); break;
                 case FeedbackTicket ticket: OpenUrl(ticket.Url); break;
+                case NewsPost post: OpenUrl(post.Url); break;
+                case YouTubeVideo video: OpenUrl(video.Url); break;
             }
         }
     }

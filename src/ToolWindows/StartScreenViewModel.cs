@@ -43,7 +43,9 @@ namespace StartScreen.ToolWindows
             Func<bool, CancellationToken, Task<EventFeedResult>> getEventsAsync = null,
             Func<IReadOnlyList<ConferenceEvent>, CancellationToken, Task<int>> loadEventThumbnailsAsync = null,
             Func<Task<Options>> getOptionsAsync = null,
-            Func<Options, Task> saveOptionsAsync = null)
+            Func<Options, Task> saveOptionsAsync = null,
+            NewsSectionViewModel news = null,
+            VideoSectionViewModel videos = null)
         {
             _getTaskFactory = getTaskFactory ?? (() => StartScreenPackage.BackgroundTaskFactory);
             TipOfTheDay = (tipProvider ?? new HardCodedTipProvider()).GetTipOfTheDay();
@@ -55,6 +57,10 @@ namespace StartScreen.ToolWindows
             _getOptionsAsync = getOptionsAsync ?? Options.GetLiveInstanceAsync;
             _saveOptionsAsync = saveOptionsAsync ?? (options => options.SaveAsync());
             Events = new EventSectionViewModel(() => _lifetime.Token, _getTaskFactory, getEventsAsync, loadEventThumbnailsAsync);
+            News = news ?? new NewsSectionViewModel(() => _lifetime.Token, _getTaskFactory,
+                getOptionsAsync: _getOptionsAsync, saveOptionsAsync: _saveOptionsAsync);
+            Videos = videos ?? new VideoSectionViewModel(() => _lifetime.Token, _getTaskFactory,
+                getOptionsAsync: _getOptionsAsync, saveOptionsAsync: _saveOptionsAsync);
         }
 
         public string TipOfTheDay { get; }
@@ -72,12 +78,35 @@ namespace StartScreen.ToolWindows
 
         public EventSectionViewModel Events { get; }
 
+        public NewsSectionViewModel News { get; }
+
+        public VideoSectionViewModel Videos { get; }
+
         /// <summary>Starts every section; each one reports its own failure and leaves the others alone.</summary>
         internal async Task LoadAsync()
         {
             var token = _lifetime.Token;
             await Task.WhenAll(ApplyOptionsDefaultsAsync(), LoadHealthAsync(token), LoadWhatsNewAsync(token),
-                LoadFeedbackAsync(false, token), Events.ActivateTabAsync());
+                LoadFeedbackAsync(false, token), Events.ActivateTabAsync(), LoadNewsAsync(token), LoadVideosAsync(token));
+        }
+
+        /// <summary>Cached posts first, then a refresh when the cache is due.</summary>
+        private async Task LoadNewsAsync(CancellationToken token)
+        {
+            await News.LoadAsync(token);
+            News.RefreshIfStale();
+        }
+
+        /// <summary>Cached videos and their pictures first, then a refresh when the cache is due.</summary>
+        private async Task LoadVideosAsync(CancellationToken token)
+        {
+            await Videos.LoadAsync(token);
+            await _getTaskFactory().SwitchToMainThreadAsync(token);
+            Videos.EnsureThumbnailsLoaded();
+            if (!Videos.RefreshState.HasRefreshed || Videos.RefreshState.IsStale)
+            {
+                Videos.StartRefresh(force: false);
+            }
         }
 
         internal Task RefreshFeedbackAsync() => LoadFeedbackAsync(true, _lifetime.Token);
@@ -160,6 +189,8 @@ namespace StartScreen.ToolWindows
         {
             _lifetime.Cancel();
             Events.Dispose();
+            News.Dispose();
+            Videos.Dispose();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

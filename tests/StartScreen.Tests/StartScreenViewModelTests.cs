@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -21,6 +22,15 @@ namespace StartScreen.Tests
             ServiceHealthService.GetStatusAsync(new HttpClient(new StubHandler(_ => StubHandler.Json(
                 "{\"queriedTimestamp\":\"" + DateTimeOffset.UtcNow.ToString("o") + "\",\"services\":[{\"name\":\"Boards\",\"state\":\"healthy\"}]}"))), token);
 
+        private NewsSectionViewModel News(Func<System.Threading.CancellationToken, Task<List<NewsPost>>> cached,
+            Func<bool, System.Threading.CancellationToken, Task<FeedRefreshResult>> download) =>
+            new NewsSectionViewModel(null, () => _context.Factory, cached, download, () => true, () => Task.FromResult(new Options()), _ => Task.CompletedTask);
+
+        private VideoSectionViewModel Videos(Func<System.Threading.CancellationToken, Task<List<YouTubeVideo>>> cached,
+            Func<System.Threading.CancellationToken, Task<List<YouTubeVideo>>> download) =>
+            new VideoSectionViewModel(null, () => _context.Factory, cached, download, (items, token) => Task.CompletedTask, () => true,
+                () => Task.FromResult(new Options()), _ => Task.CompletedTask);
+
         [Fact]
         public void LoadAsync_FillsEverySectionAndAppliesTheWorkViewsDefaultOnce()
         {
@@ -29,7 +39,14 @@ namespace StartScreen.Tests
             var feedback = new FeedbackService(new HttpClient(new StubHandler(FeedbackServiceTests.Serve)), FeedbackServiceTests.Token, () => FeedbackServiceTests.Now);
             var options = new Options { DevHubDefaultTab = DevHubDefaultTab.Overview };
             var saves = 0;
-            var viewModel = new StartScreenViewModel(() => _context.Factory, getHealthAsync: Healthy,
+            var newsRefreshed = new TaskCompletionSource<bool>();
+            var videosRefreshed = new TaskCompletionSource<bool>();
+            List<NewsPost> Posts() => new List<NewsPost> { new NewsPost { Title = "Cached post", Url = "https://example.test/c" } };
+            List<YouTubeVideo> Clips() => new List<YouTubeVideo> { new YouTubeVideo { Title = "Cached video", Url = "https://example.test/v" } };
+            var news = News(_ => Task.FromResult(Posts()),
+                (force, _) => { newsRefreshed.TrySetResult(force); return Task.FromResult(new FeedRefreshResult(Posts(), 1, new string[0], new string[0])); });
+            var videos = Videos(_ => Task.FromResult(Clips()), _ => { videosRefreshed.TrySetResult(true); return Task.FromResult(Clips()); });
+            var viewModel = new StartScreenViewModel(() => _context.Factory, getHealthAsync: Healthy, news: news, videos: videos,
                 getCachedFeedbackAsync: feedback.GetCachedTicketsAsync, getFeedbackAsync: feedback.GetTicketsAsync,
                 getEventsAsync: events.GetAsync, loadEventThumbnailsAsync: (items, token) => Task.FromResult(0),
                 getOptionsAsync: () => Task.FromResult(options), saveOptionsAsync: _ => { saves++; return Task.CompletedTask; });
@@ -47,6 +64,10 @@ namespace StartScreen.Tests
             Assert.Equal(DevHubDefaultTab.Issues, options.DevHubDefaultTab);
             Assert.True(options.HasAppliedOverviewDefault);
             Assert.Equal(1, saves);
+            Assert.Equal("Cached post", viewModel.News.NewsPosts.Single().Title);
+            Assert.Equal("Cached video", viewModel.Videos.YouTubeVideos.Single().Title);
+            Assert.True(newsRefreshed.Task.Wait(10000) && !newsRefreshed.Task.Result);
+            Assert.True(videosRefreshed.Task.Wait(10000));
         }
 
         [Fact]
@@ -58,7 +79,9 @@ namespace StartScreen.Tests
                 getCachedFeedbackAsync: _ => Task.FromResult(new FeedbackSnapshot(1, new[] { ticket }, DateTime.UtcNow)),
                 getFeedbackAsync: (force, _) => Task.FromException<FeedbackSnapshot>(force ? new UnauthorizedAccessException() : new HttpRequestException()),
                 getEventsAsync: (force, _) => Task.FromException<EventFeedResult>(new HttpRequestException()),
-                getOptionsAsync: () => Task.FromException<Options>(new InvalidOperationException("no settings store")));
+                getOptionsAsync: () => Task.FromException<Options>(new InvalidOperationException("no settings store")),
+                news: News(_ => Task.FromException<List<NewsPost>>(new IOException()), (force, _) => Task.FromException<FeedRefreshResult>(new IOException())),
+                videos: Videos(_ => Task.FromResult(new List<YouTubeVideo>()), _ => Task.FromException<List<YouTubeVideo>>(new IOException())));
 
             _context.Factory.Run(viewModel.LoadAsync);
 
@@ -69,6 +92,8 @@ namespace StartScreen.Tests
             Assert.Equal("Feedback could not be refreshed. Showing earlier tickets; use Refresh to retry.", viewModel.FeedbackStatus);
             Assert.True(viewModel.Events.RefreshState.IsUnavailable);
             Assert.Equal("Events could not be updated. Select Events again or use Refresh to retry.", viewModel.Events.EventsStatus);
+
+            Assert.Equal("Feed unavailable. Use Refresh to retry.", viewModel.News.LastNewsRefreshText);
 
             _context.Factory.Run(viewModel.RefreshFeedbackAsync);
             Assert.StartsWith("Sign in to Visual Studio", viewModel.FeedbackStatus);

@@ -69,6 +69,44 @@ namespace StartScreen.Tests
             new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
     }
 
+    /// <summary>An HTTP server on 127.0.0.1 that answers each path from a delegate.</summary>
+    internal sealed class LocalServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        internal LocalServer(Func<string, (HttpStatusCode Status, string Body)> respond)
+        {
+            var random = new Random();
+            while (true)
+            {
+                Url = "http://127.0.0.1:" + random.Next(20000, 60000) + "/";
+                _listener.Prefixes.Add(Url);
+                try { _listener.Start(); break; }
+                catch (HttpListenerException) { _listener.Prefixes.Clear(); }
+            }
+
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    var (status, body) = respond(context.Request.Url.AbsolutePath);
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.StatusCode = (int)status;
+                    context.Response.ContentType = "application/xml; charset=utf-8";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        internal string Url { get; }
+
+        public void Dispose() => _listener.Close();
+    }
+
     internal sealed class TempFolder : IDisposable
     {
         internal TempFolder()
