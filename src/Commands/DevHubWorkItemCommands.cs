@@ -226,3 +226,17 @@ internal sealed class DevHubSnoozeItemDay : BaseCommand<DevHubSnoozeItemDay>
         return DevHubWorkItemMenu.ExecuteAsync(298);
     }
 }
+
+[Command(295)]
+internal sealed class DevHubNewCopilotChat : BaseCommand<DevHubNewCopilotChat>
+{
+    protected override void BeforeQueryStatus(EventArgs e)
+    {
+        DevHubWorkItemMenu.Update(Command, 295);
+    }
+
+    protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
+    {
+        return DevHubWorkItemMenu.ExecuteAsync(295);
+    }
+}

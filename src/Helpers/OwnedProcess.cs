@@ -17,18 +17,25 @@ namespace StartScreen.Helpers
         /// <summary>Characters kept from each of standard output and standard error.</summary>
         internal const int MaximumCapturedCharacters = 1024 * 1024;
 
-        internal static async Task<OwnedProcessResult> RunAsync(ProcessStartInfo startInfo, TimeSpan timeout, CancellationToken cancellationToken)
+        internal static async Task<OwnedProcessResult> RunAsync(ProcessStartInfo startInfo, TimeSpan timeout, CancellationToken cancellationToken,
+            string standardInput = null)
         {
             cancellationToken.ThrowIfCancellationRequested();
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
+            startInfo.RedirectStandardInput = standardInput != null;
             using var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
             var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             process.Exited += (sender, e) => exited.TrySetResult(true);
             process.Start();
             var output = CaptureAsync(process.StandardOutput);
             var error = CaptureAsync(process.StandardError);
+            if (standardInput != null)
+            {
+                await process.StandardInput.WriteAsync(standardInput);
+                process.StandardInput.Close();
+            }
 
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             deadline.CancelAfter(timeout);

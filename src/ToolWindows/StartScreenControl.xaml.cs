@@ -1,31 +1,88 @@
-using System.Diagnostics;
+using System;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Navigation;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using StartScreen.Commands;
+using StartScreen.Models.DevHub;
 using StartScreen.Models;
+using StartScreen.Services;
 using StartScreen.ToolWindows.Controls;
 
 namespace StartScreen.ToolWindows
 {
     public partial class StartScreenControl : UserControl
     {
+        private readonly DevHubActivityList _myWorkList;
+        private readonly DevHubActivityList _incomingList;
+
         internal StartScreenControl(StartScreenViewModel viewModel)
         {
             ViewModel = viewModel;
             InitializeComponent();
             DataContext = viewModel;
+            _myWorkList = new DevHubActivityList(MyWorkList);
+            _incomingList = new DevHubActivityList(IncomingList);
+            viewModel.DevHub.PropertyChanged += (sender, e) => ShowDevHubLists();
+            ((INotifyCollectionChanged)viewModel.DevHub.MyWorkItems).CollectionChanged += (sender, e) => ShowDevHubLists();
+            ((INotifyCollectionChanged)viewModel.DevHub.IncomingItems).CollectionChanged += (sender, e) => ShowDevHubLists();
+            IsVisibleChanged += (sender, e) =>
+            {
+                // Hidden lists let go of their cards while the window is away.
+                if (!IsVisible)
+                {
+                    _myWorkList.ClearInactiveItems();
+                    _incomingList.ClearInactiveItems();
+                }
+            };
+            ShowDevHubLists();
         }
 
         internal StartScreenViewModel ViewModel { get; }
 
-        internal static void OpenUrl(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-
         private void Link_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            OpenUrl(e.Uri.AbsoluteUri);
+            VsCommandService.OpenUrl(e.Uri.AbsoluteUri);
             e.Handled = true;
+        }
+
+        private void ShowDevHubLists()
+        {
+            var devHub = ViewModel.DevHub;
+            _myWorkList.Show(devHub.MyWorkKind, devHub.MyWorkAttention, devHub.MyWorkItems);
+            _incomingList.Show(devHub.IncomingKind, false, devHub.IncomingItems);
+        }
+
+        private static DevHubWorkItemKind KindOf(object sender) =>
+            (DevHubWorkItemKind)Enum.Parse(typeof(DevHubWorkItemKind), (string)((FrameworkElement)sender).Tag);
+
+        private void MyWorkFilter_Click(object sender, RoutedEventArgs e) =>
+            ViewModel.DevHub.SetMyWorkFilter(KindOf(sender), ViewModel.DevHub.MyWorkAttention);
+
+        private void Attention_Click(object sender, RoutedEventArgs e) =>
+            ViewModel.DevHub.SetMyWorkFilter(ViewModel.DevHub.MyWorkKind, !ViewModel.DevHub.MyWorkAttention);
+
+        private void IncomingFilter_Click(object sender, RoutedEventArgs e) => ViewModel.DevHub.SetIncomingFilter(KindOf(sender));
+
+        private void DevHubItem_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            ViewModel.SetDevHubMenu((DevHubWorkItem)((FrameworkElement)sender).DataContext);
+            ShowContextMenu(PackageIds.DevHubWorkItemMenu, (Visual)sender, e);
+        }
+
+        /// <summary>Shows a menu of the command table at the mouse; its commands read the menu's Current context.</summary>
+        private static void ShowContextMenu(int menuId, Visual source, MouseButtonEventArgs e)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            e.Handled = true;
+            var point = source.PointToScreen(e.GetPosition((IInputElement)source));
+            var shell = (IVsUIShell)Package.GetGlobalService(typeof(SVsUIShell));
+            var group = PackageGuids.StartScreen;
+            shell?.ShowContextMenu(0, ref group, menuId, new[] { new POINTS { x = (short)point.X, y = (short)point.Y } }, null);
         }
 
         private void RefreshFeedback_Click(object sender, RoutedEventArgs e) =>
@@ -72,10 +129,11 @@ namespace StartScreen.ToolWindows
         {
             switch (item)
             {
-                case ConferenceEvent conference: OpenUrl(conference.Url); break;
-                case FeedbackTicket ticket: OpenUrl(ticket.Url); break;
-                case NewsPost post: OpenUrl(post.Url); break;
-                case YouTubeVideo video: OpenUrl(video.Url); break;
+                case ConferenceEvent conference: VsCommandService.OpenUrl(conference.Url); break;
+                case FeedbackTicket ticket: VsCommandService.OpenUrl(ticket.Url); break;
+                case NewsPost post: VsCommandService.OpenUrl(post.Url); break;
+                case YouTubeVideo video: VsCommandService.OpenUrl(video.Url); break;
+                case DevHubWorkItem work: ViewModel.OpenDevHubItemAsync(work).FileAndForget(nameof(StartScreenControl)); break;
             }
         }
     }

@@ -11,6 +11,7 @@ using Microsoft.VisualStudio.Threading;
 using StartScreen.Helpers;
 using StartScreen.Models;
 using StartScreen.Services;
+using StartScreen.ToolWindows.Controls;
 
 namespace StartScreen.ToolWindows
 {
@@ -18,7 +19,7 @@ namespace StartScreen.ToolWindows
     /// Joins the start screen's sections: creates each one, starts its load and holds what the view
     /// binds. Services come in as delegates, so the sections can run without Visual Studio.
     /// </summary>
-    internal sealed class StartScreenViewModel : INotifyPropertyChanged, IDisposable
+    internal sealed partial class StartScreenViewModel : INotifyPropertyChanged, IDisposable
     {
         private readonly CancellationTokenSource _lifetime = new CancellationTokenSource();
         private readonly Func<JoinableTaskFactory> _getTaskFactory;
@@ -45,7 +46,16 @@ namespace StartScreen.ToolWindows
             Func<Task<Options>> getOptionsAsync = null,
             Func<Options, Task> saveOptionsAsync = null,
             NewsSectionViewModel news = null,
-            VideoSectionViewModel videos = null)
+            VideoSectionViewModel videos = null,
+            Func<object> getCopilotBackends = null,
+            Func<object> getNavigatorRegistry = null,
+            Func<DateTime> utcNow = null,
+            Action<string> openUrl = null,
+            Action<string> setClipboardText = null,
+            Func<string, Task> openPullRequestAsync = null,
+            Func<string, CancellationToken, Task> requestCopilotReviewAsync = null,
+            Action<string, string> startCopilotChat = null,
+            Func<string, Task> showErrorAsync = null)
         {
             _getTaskFactory = getTaskFactory ?? (() => StartScreenPackage.BackgroundTaskFactory);
             TipOfTheDay = (tipProvider ?? new HardCodedTipProvider()).GetTipOfTheDay();
@@ -61,6 +71,16 @@ namespace StartScreen.ToolWindows
                 getOptionsAsync: _getOptionsAsync, saveOptionsAsync: _saveOptionsAsync);
             Videos = videos ?? new VideoSectionViewModel(() => _lifetime.Token, _getTaskFactory,
                 getOptionsAsync: _getOptionsAsync, saveOptionsAsync: _saveOptionsAsync);
+            _getCopilotBackends = getCopilotBackends ?? (() => CopilotHarnessHost.GetExport(CopilotHarnessAdapter.BackendsContract));
+            _getNavigatorRegistry = getNavigatorRegistry ?? (() => CopilotHarnessHost.GetExport(CopilotHarnessAdapter.NavigatorRegistryContract));
+            _utcNow = utcNow ?? (() => DateTime.UtcNow);
+            _openUrl = openUrl ?? VsCommandService.OpenUrl;
+            _setClipboardText = setClipboardText ?? (text => System.Windows.Clipboard.SetText(text));
+            _openPullRequestAsync = openPullRequestAsync ?? PullRequestNavigationService.OpenAsync;
+            _requestCopilotReviewAsync = requestCopilotReviewAsync ?? CopilotReviewService.Instance.RequestReviewAsync;
+            _startCopilotChat = startCopilotChat ?? VsCommandService.StartCopilotChat;
+            _showErrorAsync = showErrorAsync ?? (message => Community.VisualStudio.Toolkit.VS.MessageBox.ShowErrorAsync(Vsix.Name, message));
+            DevHub = new DevHubActivityViewModel(_utcNow);
         }
 
         public string TipOfTheDay { get; }
@@ -87,7 +107,7 @@ namespace StartScreen.ToolWindows
         {
             var token = _lifetime.Token;
             await Task.WhenAll(ApplyOptionsDefaultsAsync(), LoadHealthAsync(token), LoadWhatsNewAsync(token),
-                LoadFeedbackAsync(false, token), Events.ActivateTabAsync(), LoadNewsAsync(token), LoadVideosAsync(token));
+                LoadFeedbackAsync(false, token), Events.ActivateTabAsync(), LoadNewsAsync(token), LoadVideosAsync(token), LoadDevHubAsync(token));
         }
 
         /// <summary>Cached posts first, then a refresh when the cache is due.</summary>
@@ -191,6 +211,7 @@ namespace StartScreen.ToolWindows
             Events.Dispose();
             News.Dispose();
             Videos.Dispose();
+            _copilot?.Dispose();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

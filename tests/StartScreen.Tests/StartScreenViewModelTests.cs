@@ -22,6 +22,25 @@ namespace StartScreen.Tests
             ServiceHealthService.GetStatusAsync(new HttpClient(new StubHandler(_ => StubHandler.Json(
                 "{\"queriedTimestamp\":\"" + DateTimeOffset.UtcNow.ToString("o") + "\",\"services\":[{\"name\":\"Boards\",\"state\":\"healthy\"}]}"))), token);
 
+        /// <summary>A view model whose sections other than DevHub load quietly from local input.</summary>
+        internal static StartScreenViewModel Create(JoinableTaskContext context, Options options, Func<object> getCopilotBackends = null,
+            Func<object> getNavigatorRegistry = null, Func<DateTime> utcNow = null, Action<string> openUrl = null,
+            Func<string, System.Threading.CancellationToken, Task> requestCopilotReviewAsync = null, Action<string, string> startCopilotChat = null,
+            Func<string, Task> showErrorAsync = null)
+        {
+            var empty = new List<NewsPost>();
+            return new StartScreenViewModel(() => context.Factory, getHealthAsync: _ => Task.FromResult(new ServiceHealthStatus(ServiceHealthState.Unknown, "", DateTimeOffset.UtcNow, null)),
+                getCachedFeedbackAsync: _ => Task.FromResult<FeedbackSnapshot>(null),
+                getFeedbackAsync: (force, _) => Task.FromResult(new FeedbackSnapshot(1, new FeedbackTicket[0], DateTime.UtcNow)),
+                getEventsAsync: (force, _) => Task.FromResult(new EventFeedResult()), loadEventThumbnailsAsync: (items, _) => Task.FromResult(0),
+                getOptionsAsync: () => Task.FromResult(options), saveOptionsAsync: _ => Task.CompletedTask,
+                news: new NewsSectionViewModel(null, () => context.Factory, _ => Task.FromResult(empty), null, () => false, () => Task.FromResult(options), _ => Task.CompletedTask),
+                videos: new VideoSectionViewModel(null, () => context.Factory, _ => Task.FromResult(new List<YouTubeVideo>()), null, null, () => false, () => Task.FromResult(options), _ => Task.CompletedTask),
+                getCopilotBackends: getCopilotBackends ?? (() => null), getNavigatorRegistry: getNavigatorRegistry, utcNow: utcNow, openUrl: openUrl,
+                setClipboardText: _ => { }, openPullRequestAsync: _ => Task.CompletedTask, requestCopilotReviewAsync: requestCopilotReviewAsync,
+                startCopilotChat: startCopilotChat, showErrorAsync: showErrorAsync ?? (_ => Task.CompletedTask));
+        }
+
         private NewsSectionViewModel News(Func<System.Threading.CancellationToken, Task<List<NewsPost>>> cached,
             Func<bool, System.Threading.CancellationToken, Task<FeedRefreshResult>> download) =>
             new NewsSectionViewModel(null, () => _context.Factory, cached, download, () => true, () => Task.FromResult(new Options()), _ => Task.CompletedTask);

@@ -208,14 +208,14 @@ namespace StartScreen.ToolWindows.Controls
             // The attention view is re-sorted by newest update because it merges two lists with
             // their own orders; the normal view keeps the order from GetMyWork.
             IReadOnlyList<DevHubWorkItem> filteredMyWork = MyWorkAttention
-                ? DevHubWorkItem.Filter(_attention, MyWorkKind)
+                ? DevHubWorkItem.Filter(_attention, MyWorkKind, false)
                     .OrderByDescending(item => item.UpdatedAt)
                     .ToArray()
-                : DevHubWorkItem.Filter(_myWork, MyWorkKind);
+                : DevHubWorkItem.Filter(_myWork, MyWorkKind, false);
             // OrderByDescending is stable, so pinned items move to the top while each group keeps
             // its previous relative order.
             SynchronizeItems(_visibleMyWork, filteredMyWork.OrderByDescending(item => item.IsPinned).ToArray());
-            SynchronizeItems(_visibleIncoming, DevHubWorkItem.Filter(_incoming, IncomingKind).OrderByDescending(item => item.IsPinned).ToArray());
+            SynchronizeItems(_visibleIncoming, DevHubWorkItem.Filter(_incoming, IncomingKind, false).OrderByDescending(item => item.IsPinned).ToArray());
             if (myWorkWasEmpty != IsMyWorkEmpty)
             {
                 OnPropertyChanged(nameof(IsMyWorkEmpty));
