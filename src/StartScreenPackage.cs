@@ -1,10 +1,14 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Community.VisualStudio.Toolkit;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Events;
+using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
+using StartScreen.Services;
 using StartScreen.ToolWindows;
 using Task = System.Threading.Tasks.Task;
 
@@ -33,6 +37,40 @@ namespace StartScreen
             await this.RegisterCommandsAsync();
             RegisterToolWindows();
             await OutputLog.InitializeAsync();
+            await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            SolutionEvents.OnAfterOpenSolution += OnAfterOpenSolution;
+            SolutionEvents.OnAfterOpenProject += OnAfterOpenProject;
+            SolutionEvents.OnAfterOpenFolder += OnAfterOpenFolder;
         }
+
+        private void OnAfterOpenSolution(object sender, OpenSolutionEventArgs e)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (SolutionFile() is string file && File.Exists(file)) Record(file);
+        }
+
+        /// <summary>A project opened on its own sits in a solution that has no file.</summary>
+        private void OnAfterOpenProject(object sender, OpenProjectEventArgs e)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (!File.Exists(SolutionFile()) && ErrorHandler.Succeeded(e.Hierarchy.GetCanonicalName(VSConstants.VSITEMID_ROOT, out var path)) && File.Exists(path))
+                Record(path);
+        }
+
+        private void OnAfterOpenFolder(object sender, FolderEventArgs e) => Record(e.FolderPath);
+
+        private string SolutionFile()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            return GetService(typeof(SVsSolution)) is IVsSolution solution && ErrorHandler.Succeeded(solution.GetSolutionInfo(out _, out var file, out _)) ? file : null;
+        }
+
+        /// <summary>Puts what Visual Studio opened at the top of the recent projects.</summary>
+        private void Record(string path) => JoinableTaskFactory.RunAsync(async () =>
+        {
+            var options = await Options.GetLiveInstanceAsync();
+            RecentProjectsStore.Add(options, path, DateTime.UtcNow);
+            await options.SaveAsync();
+        }).FileAndForget(nameof(StartScreenPackage));
     }
 }

@@ -36,6 +36,10 @@ namespace StartScreen.Services
             Process.Start(new ProcessStartInfo(current.MainModule.FileName, Quote(path)) { UseShellExecute = false });
         }
 
+        /// <summary>Shows the file selected in its folder, or the folder itself.</summary>
+        internal static void OpenContainingFolder(string path) =>
+            Process.Start(new ProcessStartInfo("explorer.exe", Directory.Exists(path) ? Quote(path) : "/select," + Quote(path)) { UseShellExecute = true });
+
         internal static void OpenUrl(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
         /// <summary>Opens a command prompt in the folder, running the command when one is given.</summary>

@@ -46,7 +46,7 @@ namespace StartScreen.Services
 
         internal static Snapshot Capture(MruItem item, IEnumerable<DevHubPullRequest> pullRequests, IEnumerable<DevHubIssue> issues, string context, DateTime visitedAtUtc)
         {
-            var matches = WorkspaceActivity.MatchBranch(item, pullRequests, merged: true);
+            var matches = WorkspaceActivity.MatchBranch(item, pullRequests, includeClosed: true);
             // Work item URLs linked from any matched review request; only issues whose URL is in
             // this set are recorded.
             var links = new HashSet<string>(matches.SelectMany(pr => pr.LinkedWorkItems?.Keys ?? Enumerable.Empty<string>()), StringComparer.Ordinal);

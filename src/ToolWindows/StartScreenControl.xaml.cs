@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -70,16 +73,46 @@ namespace StartScreen.ToolWindows
 
         private void DevHubItem_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
+            ThreadHelper.ThrowIfNotOnUIThread();
             ViewModel.SetDevHubMenu((DevHubWorkItem)((FrameworkElement)sender).DataContext);
-            ShowContextMenu(PackageIds.DevHubWorkItemMenu, (Visual)sender, e);
+            ShowContextMenu(PackageIds.DevHubWorkItemMenu, MousePoint(sender, e));
         }
 
-        /// <summary>Shows a menu of the command table at the mouse; its commands read the menu's Current context.</summary>
-        private static void ShowContextMenu(int menuId, Visual source, MouseButtonEventArgs e)
+        /// <summary>The menu acts on the selected projects when the clicked one is among them.</summary>
+        private void RecentItem_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            var item = (MruItem)((FrameworkElement)sender).DataContext;
+            var selection = Descendants<ListBox>(RecentGroupsList).SelectMany(list => list.SelectedItems.Cast<MruItem>()).ToList();
+            ShowRecentMenuAsync(item, selection, MousePoint(sender, e)).FileAndForget(nameof(StartScreenControl));
+        }
+
+        private async Task ShowRecentMenuAsync(MruItem item, IReadOnlyList<MruItem> selection, Point point)
+        {
+            await ViewModel.SetRecentMenuAsync(item, selection);
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+            ShowContextMenu(PackageIds.MruItemMenu, point);
+        }
+
+        private static Point MousePoint(object sender, MouseButtonEventArgs e)
+        {
+            e.Handled = true;
+            return ((Visual)sender).PointToScreen(e.GetPosition((IInputElement)sender));
+        }
+
+        private static IEnumerable<T> Descendants<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match) yield return match;
+                foreach (var descendant in Descendants<T>(child)) yield return descendant;
+            }
+        }
+
+        /// <summary>Shows a menu of the command table at a screen point; its commands read the menu's Current context.</summary>
+        private static void ShowContextMenu(int menuId, Point point)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
-            e.Handled = true;
-            var point = source.PointToScreen(e.GetPosition((IInputElement)source));
             var shell = (IVsUIShell)Package.GetGlobalService(typeof(SVsUIShell));
             var group = PackageGuids.StartScreen;
             shell?.ShowContextMenu(0, ref group, menuId, new[] { new POINTS { x = (short)point.X, y = (short)point.Y } }, null);
@@ -133,6 +166,9 @@ namespace StartScreen.ToolWindows
                 case FeedbackTicket ticket: VsCommandService.OpenUrl(ticket.Url); break;
                 case NewsPost post: VsCommandService.OpenUrl(post.Url); break;
                 case YouTubeVideo video: VsCommandService.OpenUrl(video.Url); break;
+                case MruItem project when Keyboard.Modifiers == ModifierKeys.None:
+                    ViewModel.OpenRecentAsync(project).FileAndForget(nameof(StartScreenControl));
+                    break;
                 case DevHubWorkItem work: ViewModel.OpenDevHubItemAsync(work).FileAndForget(nameof(StartScreenControl)); break;
             }
         }

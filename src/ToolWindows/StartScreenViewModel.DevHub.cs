@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Threading;
 using StartScreen.Commands;
 using StartScreen.Models;
@@ -56,6 +57,7 @@ namespace StartScreen.ToolWindows
             _issues = issues;
             _builds = builds;
             RefreshDevHub();
+            _getTaskFactory().RunAsync(() => RefreshWorkspaceActivityAsync(_lifetime.Token)).FileAndForget(nameof(StartScreenViewModel));
         }
 
         /// <summary>Reads pins, snoozes and the sort order, then follows the Copilot harness's sessions.</summary>
@@ -115,11 +117,14 @@ namespace StartScreen.ToolWindows
                 CopilotSessions.Where(session => _scope == null || IsInScope(session)).ToArray(),
                 _sortOrder, includeCompleted: false);
             DevHub.TrySelectInitialFilter();
+            UpdateCopilotChatFlags();
             ScheduleSnoozeExpiry();
         }
 
+        /// <summary>A session of the scoped repository, by its name or by the recent project it works in.</summary>
         private bool IsInScope(CopilotActivitySession session) =>
-            string.Equals(session.Repository, _scope.DisplayName, StringComparison.OrdinalIgnoreCase);
+            string.Equals(session.Repository, _scope.DisplayName, StringComparison.OrdinalIgnoreCase) ||
+            _recentItems.Any(item => session.MatchesWorkspace(item.Folder) && _scope.Equals(RemoteRepoIdentifier.TryParse(item.RemoteUrl)));
 
         /// <summary>Shows a snoozed item again when its snooze ends.</summary>
         private void ScheduleSnoozeExpiry()
@@ -206,8 +211,5 @@ namespace StartScreen.ToolWindows
             RefreshDevHub();
         }
 
-        /// <summary>Where a chat about a repository's item starts: the user's profile folder.</summary>
-        private static string FindWorkspaceFolder(RemoteRepoIdentifier repository) =>
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     }
 }

@@ -55,7 +55,15 @@ namespace StartScreen.ToolWindows
             Func<string, Task> openPullRequestAsync = null,
             Func<string, CancellationToken, Task> requestCopilotReviewAsync = null,
             Action<string, string> startCopilotChat = null,
-            Func<string, Task> showErrorAsync = null)
+            Func<string, Task> showErrorAsync = null,
+            Func<string, Task> openPathAsync = null,
+            Action<string> openInNewInstance = null,
+            Action<string> openContainingFolder = null,
+            Action<string, string> openTerminal = null,
+            Action<IReadOnlyList<MruItem>, bool> editTags = null,
+            MruMetadataCache metadataCache = null,
+            GitWorktreeCache worktreeCache = null,
+            string visitHistoryFile = null)
         {
             _getTaskFactory = getTaskFactory ?? (() => StartScreenPackage.BackgroundTaskFactory);
             TipOfTheDay = (tipProvider ?? new HardCodedTipProvider()).GetTipOfTheDay();
@@ -81,6 +89,15 @@ namespace StartScreen.ToolWindows
             _startCopilotChat = startCopilotChat ?? VsCommandService.StartCopilotChat;
             _showErrorAsync = showErrorAsync ?? (message => Community.VisualStudio.Toolkit.VS.MessageBox.ShowErrorAsync(Vsix.Name, message));
             DevHub = new DevHubActivityViewModel(_utcNow);
+            _openPathAsync = openPathAsync ?? VsCommandService.OpenPathAsync;
+            _openInNewInstance = openInNewInstance ?? VsCommandService.OpenInNewInstance;
+            _openContainingFolder = openContainingFolder ?? VsCommandService.OpenContainingFolder;
+            _openTerminal = openTerminal ?? VsCommandService.OpenTerminal;
+            _editTags = editTags ?? ((items, remove) => new WorkspaceOrganizationDialog(this, items, remove).ShowModal());
+            _metadataCache = metadataCache ?? new MruMetadataCache();
+            _worktreeCache = worktreeCache ?? new GitWorktreeCache();
+            _visitHistoryFile = visitHistoryFile ?? WorkspaceVisitHistory.DefaultFile;
+            RecentProjectsStore.Changed += OnRecentProjectsChanged;
         }
 
         public string TipOfTheDay { get; }
@@ -107,7 +124,7 @@ namespace StartScreen.ToolWindows
         {
             var token = _lifetime.Token;
             await Task.WhenAll(ApplyOptionsDefaultsAsync(), LoadHealthAsync(token), LoadWhatsNewAsync(token),
-                LoadFeedbackAsync(false, token), Events.ActivateTabAsync(), LoadNewsAsync(token), LoadVideosAsync(token), LoadDevHubAsync(token));
+                LoadFeedbackAsync(false, token), Events.ActivateTabAsync(), LoadNewsAsync(token), LoadVideosAsync(token), LoadDevHubAsync(token), LoadRecentProjectsAsync(token));
         }
 
         /// <summary>Cached posts first, then a refresh when the cache is due.</summary>
@@ -207,6 +224,7 @@ namespace StartScreen.ToolWindows
 
         public void Dispose()
         {
+            RecentProjectsStore.Changed -= OnRecentProjectsChanged;
             _lifetime.Cancel();
             Events.Dispose();
             News.Dispose();

@@ -26,9 +26,11 @@ namespace StartScreen.Tests
         internal static StartScreenViewModel Create(JoinableTaskContext context, Options options, Func<object> getCopilotBackends = null,
             Func<object> getNavigatorRegistry = null, Func<DateTime> utcNow = null, Action<string> openUrl = null,
             Func<string, System.Threading.CancellationToken, Task> requestCopilotReviewAsync = null, Action<string, string> startCopilotChat = null,
-            Func<string, Task> showErrorAsync = null)
+            Func<string, Task> showErrorAsync = null, string folder = null, Func<string, Task> openPathAsync = null,
+            Action<IReadOnlyList<MruItem>, bool> editTags = null)
         {
             var empty = new List<NewsPost>();
+            folder ??= Path.Combine(Path.GetTempPath(), "startscreen-tests", Guid.NewGuid().ToString("N"));
             return new StartScreenViewModel(() => context.Factory, getHealthAsync: _ => Task.FromResult(new ServiceHealthStatus(ServiceHealthState.Unknown, "", DateTimeOffset.UtcNow, null)),
                 getCachedFeedbackAsync: _ => Task.FromResult<FeedbackSnapshot>(null),
                 getFeedbackAsync: (force, _) => Task.FromResult(new FeedbackSnapshot(1, new FeedbackTicket[0], DateTime.UtcNow)),
@@ -38,7 +40,9 @@ namespace StartScreen.Tests
                 videos: new VideoSectionViewModel(null, () => context.Factory, _ => Task.FromResult(new List<YouTubeVideo>()), null, null, () => false, () => Task.FromResult(options), _ => Task.CompletedTask),
                 getCopilotBackends: getCopilotBackends ?? (() => null), getNavigatorRegistry: getNavigatorRegistry, utcNow: utcNow, openUrl: openUrl,
                 setClipboardText: _ => { }, openPullRequestAsync: _ => Task.CompletedTask, requestCopilotReviewAsync: requestCopilotReviewAsync,
-                startCopilotChat: startCopilotChat, showErrorAsync: showErrorAsync ?? (_ => Task.CompletedTask));
+                startCopilotChat: startCopilotChat, showErrorAsync: showErrorAsync ?? (_ => Task.CompletedTask),
+                openPathAsync: openPathAsync, editTags: editTags, metadataCache: new MruMetadataCache(Path.Combine(folder, "mru-metadata.json"), utcNow),
+                visitHistoryFile: Path.Combine(folder, "visits.json"));
         }
 
         private NewsSectionViewModel News(Func<System.Threading.CancellationToken, Task<List<NewsPost>>> cached,
