@@ -135,7 +135,8 @@ namespace StartScreen.ToolWindows
             var timer = _snoozeTimer = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             _getTaskFactory().RunAsync(async () =>
             {
-                await Task.Delay(expiry - now, timer.Token);
+                // A long snooze is checked daily, since Task.Delay takes at most about 24 days.
+                await Task.Delay(expiry - now < TimeSpan.FromDays(1) ? expiry - now : TimeSpan.FromDays(1), timer.Token);
                 await _getTaskFactory().SwitchToMainThreadAsync(timer.Token);
                 RefreshDevHub();
             }).Task.Forget();
