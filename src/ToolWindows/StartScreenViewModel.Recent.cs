@@ -208,7 +208,7 @@ namespace StartScreen.ToolWindows
                         _worktreeCache.Invalidate();
                         break;
                     case PackageIds.MruDeleteChats:
-                        throw new NotSupportedException("Visual Studio's Copilot keeps these chats in a store that it does not open to extensions, so Start Screen cannot delete them.");
+                        throw new NotSupportedException("The store that keeps these Copilot chats is not known to Start Screen, so it cannot delete them.");
                     default: throw new ArgumentOutOfRangeException(nameof(id));
                 }
             }

@@ -38,13 +38,20 @@ namespace StartScreen.Tests
             return repository;
         }
 
+        /// <summary>A repository with a linked worktree on a branch named feature.</summary>
+        private static (string Repository, string Worktree) CreateRepositoryWithWorktree(string parent)
+        {
+            var repository = CreateRepository(parent);
+            var worktree = Path.Combine(parent, "feature");
+            Git(repository, "worktree add -b feature \"" + worktree + "\"");
+            return (repository, worktree);
+        }
+
         [Fact]
         public async Task ReadAndPrune_ListWorktreesMarkTheCurrentOneAndRemoveMissingOnes()
         {
             using var folder = new TempFolder();
-            var repository = CreateRepository(folder.Path);
-            var feature = Path.Combine(folder.Path, "feature");
-            Git(repository, "worktree add -b feature \"" + feature + "\"");
+            var (repository, feature) = CreateRepositoryWithWorktree(folder.Path);
 
             var fromFeature = await GitWorktreeService.ReadAsync(Path.Combine(feature, "readme.txt"), CancellationToken.None);
             Assert.Equal(new[] { "main", "feature" }, fromFeature.Select(worktree => worktree.Branch));
@@ -64,9 +71,7 @@ namespace StartScreen.Tests
         public async Task Cache_SharesOneReadPerRepositoryUntilInvalidated()
         {
             using var folder = new TempFolder();
-            var repository = CreateRepository(folder.Path);
-            var feature = Path.Combine(folder.Path, "feature");
-            Git(repository, "worktree add -b feature \"" + feature + "\"");
+            var (repository, feature) = CreateRepositoryWithWorktree(folder.Path);
             var reads = 0;
             var cache = new GitWorktreeCache((path, token) => { reads++; return GitWorktreeService.ReadAsync(path, token); });
 
