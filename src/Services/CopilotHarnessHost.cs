@@ -32,7 +32,7 @@ namespace StartScreen.Services
                 .Concat(contract.GetMethods().Where(method => !method.IsSpecialName && method.GetParameters().Length == 0 &&
                     (method.ReturnType.FullName == NavigatorContract || typeof(IEnumerable).IsAssignableFrom(method.ReturnType)))
                     .Select(method => method.Invoke(registry, null)))
-                .SelectMany(value => value is IEnumerable list ? list.Cast<object>() : new[] { value })
+                .SelectMany(value => value is IEnumerable list && !(value is string) ? list.Cast<object>() : new[] { value })
                 .FirstOrDefault(value => value?.GetType().GetInterfaces().Any(type => type.FullName == NavigatorContract) == true)
                 ?? throw new System.NotSupportedException("The installed Copilot offers no session navigator.");
         }
