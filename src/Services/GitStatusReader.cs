@@ -16,7 +16,8 @@ namespace StartScreen.Services
             using var repository = new Repository(gitDirectory);
             var head = repository.Head;
             var detached = repository.Info.IsHeadDetached;
-            var upstreamRemote = detached ? null : repository.Config.Get<string>("branch", head.FriendlyName, "remote")?.Value;
+            // Not through repository.Config: in a linked worktree, loading it hides the shared configuration.
+            var upstreamRemote = detached ? null : head.TrackedBranch?.RemoteName;
             var tracked = head.IsTracking && head.TrackedBranch?.Tip != null;
             var operation = repository.Info.CurrentOperation;
             return new GitStatus

@@ -62,6 +62,10 @@ namespace StartScreen.Tests
         [Fact]
         public void Load_GroupsPinsAndReadsGitDetailsThroughTheMetadataCache()
         {
+            var linked = Path.Combine(_folder.Path, "linked");
+            Git(_work, "worktree add -b linked \"" + linked + "\" origin/main");
+            Git(linked, "commit --allow-empty -m ahead");
+            RecentProjectsStore.Add(_options, linked, DateTime.UtcNow);
             var viewModel = StartScreenViewModelTests.Create(_context, _options, folder: _folder.Path);
             _context.Factory.Run(viewModel.LoadAsync);
 
@@ -71,6 +75,8 @@ namespace StartScreen.Tests
             Assert.Equal("main", work.GitText);
             Assert.EndsWith("remote.git", work.RemoteUrl);
             Assert.True(work.Exists && work.HasGitBranch && !work.IsDetachedHead);
+            Assert.Equal("linked \u21911", Item(viewModel, linked).GitText);
+            Assert.Equal(work.RemoteUrl, Item(viewModel, linked).RemoteUrl);
             Assert.False(Item(viewModel, _missing).Exists);
             Assert.Null(Item(viewModel, _solution).GitText);
 
