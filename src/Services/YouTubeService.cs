@@ -14,8 +14,9 @@ namespace StartScreen.Services
 {
     /// <summary>
     /// Reads the Visual Studio YouTube channel's feed and keeps it in a disk cache. The cached list
-    /// stays the same instance until the cache changes, and a refresh that fails hands back that
-    /// instance, so a caller can tell cached content from fresh content by reference.
+    /// stays the same instance until the cache changes, and a refresh that the network or the disk
+    /// fails hands back that instance, so a caller can tell cached content from fresh content by
+    /// reference.
     /// </summary>
     internal sealed class YouTubeService
     {
@@ -110,7 +111,9 @@ namespace StartScreen.Services
 
                 return videos;
             }
-            catch (Exception ex) when (!token.IsCancellationRequested)
+            // Only the network and the disk fall back to the cache; a feed that does not parse goes up to the caller.
+            catch (Exception ex) when (!token.IsCancellationRequested && ex is HttpRequestException or OperationCanceledException or TimeoutException
+                or IOException or UnauthorizedAccessException)
             {
                 await ex.LogAsync();
                 OutputLog.Info("Videos", "The video feed could not be refreshed. Showing cached videos.");

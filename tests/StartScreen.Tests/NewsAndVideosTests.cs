@@ -126,12 +126,13 @@ namespace StartScreen.Tests
         }
 
         [Fact]
-        public void VideoSection_RefreshesThroughYouTubeServiceAndShowsStaleCache()
+        public void VideoSection_RefreshesThroughYouTubeServiceAndShowsStaleCacheOrAnUnreadableFeed()
         {
             using var folder = new TempFolder();
             var now = new DateTime(2030, 1, 6, 0, 0, 0, DateTimeKind.Utc);
+            var answer = "<html>Not a feed</html>";
             var online = true;
-            var service = new YouTubeService(new HttpClient(new StubHandler(_ => online ? StubHandler.Json(Videos) : new HttpResponseMessage(HttpStatusCode.BadGateway))),
+            var service = new YouTubeService(new HttpClient(new StubHandler(_ => online ? StubHandler.Json(answer) : new HttpResponseMessage(HttpStatusCode.BadGateway))),
                 folder.Path, () => now);
             var options = new Options();
             var videos = new VideoSectionViewModel(() => CancellationToken.None, () => _context.Factory, service.ReadCachedVideosAsync,
@@ -139,8 +140,13 @@ namespace StartScreen.Tests
                 () => Task.FromResult(options), _ => Task.CompletedTask);
 
             _context.Factory.Run(() => videos.RefreshAsync());
+            Assert.True(videos.IsYouTubeUnavailable);
+            Assert.Equal("Feed unavailable. Use Refresh to retry.", videos.LastYouTubeRefreshText);
+
+            answer = Videos;
+            _context.Factory.Run(() => videos.RefreshAsync());
             Assert.Equal(2, videos.YouTubeVideos.Count);
-            Assert.False(videos.RefreshState.IsCached || videos.RefreshState.IsStale || videos.IsRefreshingYouTube);
+            Assert.False(videos.IsYouTubeUnavailable || videos.RefreshState.IsCached || videos.RefreshState.IsStale || videos.IsRefreshingYouTube);
             Assert.Equal("", videos.LastYouTubeRefreshText);
 
             online = false;
