@@ -219,10 +219,26 @@ namespace StartScreen.ToolWindows
             }
         }
 
-        /// <summary>Runs Git in the workspace without prompts, marked busy meanwhile, then reads its details again.</summary>
+        /// <summary>Runs Git in each selected workspace in turn; a failure is reported and the others still run.</summary>
         private async Task RunGitAsync(MruItemMenu menu, string arguments, HashSet<string> busy)
         {
-            var item = menu.Item;
+            foreach (var item in menu.Selection)
+            {
+                try
+                {
+                    await RunGitAsync(menu, item, arguments, busy);
+                }
+                catch (Exception ex) when (!_lifetime.IsCancellationRequested)
+                {
+                    await ex.LogAsync();
+                    await _showErrorAsync("Could not complete the project action. " + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>Runs Git in the workspace without prompts, marked busy meanwhile, then reads its details again.</summary>
+        private async Task RunGitAsync(MruItemMenu menu, MruItem item, string arguments, HashSet<string> busy)
+        {
             void Mark(bool running)
             {
                 if (running) busy.Add(item.Path); else busy.Remove(item.Path);

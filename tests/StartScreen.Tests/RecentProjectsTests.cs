@@ -151,7 +151,8 @@ namespace StartScreen.Tests
             Git(_other, "push origin main");
             Run(317, work);
             Assert.Equal("main \u21931", work.GitText);
-            Run(308, work);
+            Run(308, work, Item(viewModel, _solution), work);
+            Assert.StartsWith("Could not complete the project action. git pull --no-edit failed. fatal: not a git repository", errors.Single());
             Assert.Equal("main", work.GitText);
             Assert.Equal(Git(_other, "rev-parse HEAD").Trim(), work.HeadCommitId);
 
@@ -178,10 +179,8 @@ namespace StartScreen.Tests
             Assert.Equal(new[] { "API", "ui" }, work.Tags);
             Assert.Contains("API", _options.WorkspaceTagsJson);
             Assert.False(_context.Factory.Run(() => viewModel.ChangeWorkspaceTagsAsync(new[] { work }, ", ", remove: true)));
-            Assert.Equal("Select projects and at least one tag.", errors.Single());
+            Assert.Equal("Select projects and at least one tag.", errors.Last());
 
-            Run(308, Item(viewModel, _solution));
-            Assert.StartsWith("Could not complete the project action. git pull --no-edit failed. fatal: not a git repository", errors.Last());
             Run(309, work);
             Assert.Contains("cannot delete them", errors.Last());
 
