@@ -61,14 +61,16 @@ namespace StartScreen.Services
                     System.IO.Path.AltDirectorySeparatorChar);
 
             Task<IReadOnlyList<GitWorktreeInfo>> request;
-            // Only one read runs per repository. A canceled read is replaced, so a later caller is
-            // not handed that cancellation.
+            // Only one read runs per repository. A canceled or failed read is replaced, so a later
+            // caller is not handed that cancellation or error.
             lock (_gate)
-                if (!_requests.TryGetValue(sharedKey, out request) || request.IsCanceled)
+                if (!_requests.TryGetValue(sharedKey, out request) || request.IsCanceled || request.IsFaulted)
                     _requests[sharedKey] = request = ReadAsync(directory, token);
             // ForWorkspace returns copies, so marking the current worktree never alters the shared
             // result.
-            return GitWorktreeService.ForWorkspace(await request.WithCancellation(token), directory);
+            try { return GitWorktreeService.ForWorkspace(await request.WithCancellation(token), directory); }
+            // The shared read ran on the token of a caller that has since been canceled: read again.
+            catch (OperationCanceledException) when (request.IsCanceled && !token.IsCancellationRequested) { return await GetAsync(workspacePath, token); }
         }
 
         private async Task<IReadOnlyList<GitWorktreeInfo>> ReadAsync(string directory, CancellationToken token)

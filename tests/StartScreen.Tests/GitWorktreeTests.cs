@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Threading;
 using StartScreen.Models;
 using StartScreen.Services;
 using Xunit;
@@ -87,6 +88,29 @@ namespace StartScreen.Tests
             await cache.GetAsync(repository, CancellationToken.None);
             Assert.Equal(2, reads);
             Assert.Equal(generation + 1, cache.Generation);
+
+            // A failed read is not kept, and one caller's cancellation does not reach another caller.
+            var attempts = 0;
+            var reading = new TaskCompletionSource<bool>();
+            var gate = new TaskCompletionSource<bool>();
+            var shared = new GitWorktreeCache(async (path, token) =>
+            {
+                if (Interlocked.Increment(ref attempts) == 1) throw new IOException("busy");
+                if (attempts == 3) { reading.SetResult(true); await gate.Task.WithCancellation(token); }
+                return await GitWorktreeService.ReadAsync(path, token);
+            });
+            await Assert.ThrowsAsync<IOException>(() => shared.GetAsync(repository, CancellationToken.None));
+            Assert.Equal(2, (await shared.GetAsync(repository, CancellationToken.None)).Count);
+            shared.Invalidate();
+            using var canceled = new CancellationTokenSource();
+            var first = shared.GetAsync(repository, canceled.Token);
+            await reading.Task;
+            var second = shared.GetAsync(feature, CancellationToken.None);
+            await Task.Delay(100);
+            canceled.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+            gate.SetResult(true);
+            Assert.True((await second)[1].IsCurrent);
         }
 
         [Fact]
