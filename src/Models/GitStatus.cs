@@ -39,7 +39,7 @@ namespace StartScreen.Models
         public string UpstreamBranchRef { get; set; }
 
         /// <summary>False when the folder is not a Git repository.</summary>
-        public bool IsGitRepository => !string.IsNullOrEmpty(BranchName);
+        public bool IsGitRepository => !string.IsNullOrEmpty(BranchName) || IsDetachedHead;
 
         public GitStatus() { }
     }

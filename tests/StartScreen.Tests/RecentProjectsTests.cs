@@ -88,6 +88,9 @@ namespace StartScreen.Tests
             cache.Apply(new[] { restored });
             Assert.Equal(work.HeadCommitId, restored.HeadCommitId);
             Assert.Equal("main", restored.GitBranch);
+
+            Git(_work, "checkout --detach");
+            Assert.True(GitStatusReader.Read(_work).IsGitRepository);
         }
 
         [Fact]
