@@ -156,6 +156,7 @@ internal sealed class VideoSectionViewModel : INotifyPropertyChanged, IDisposabl
         _allYouTubeVideos.Clear();
         _allYouTubeVideos.AddRange(latest);
         UpdateYouTubeCollections();
+        if (_thumbnailsRequested) EnsureThumbnailsLoaded();
         // MinValue means no visit has been recorded, so a first run never flags every video as
         // new.
         HasNewVideos = options.LastNewsVideosSeen != DateTime.MinValue &&
@@ -206,8 +207,8 @@ internal sealed class VideoSectionViewModel : INotifyPropertyChanged, IDisposabl
         if (IsWorkCanceled()) return;
         using (var activation = CreateWorkCancellation(default))
         {
-            // Thumbnail loading starts before the cache read; it loops on the generation counter,
-            // so it picks up cards that LoadAsync adds later.
+            // Thumbnail loading starts before the cache read; cards that LoadAsync adds later
+            // request thumbnails again, so they get them too.
             EnsureThumbnailsLoaded();
             await LoadAsync(activation.Token);
             // The last visit is recorded only when activation was not cancelled, so a closed tab

@@ -155,6 +155,14 @@ namespace StartScreen.Tests
             Assert.Equal(2, videos.YouTubeVideos.Count);
             Assert.True(videos.RefreshState.IsCached && videos.RefreshState.IsStale);
             Assert.Equal("Unable to refresh content. Showing cached content.", videos.LastYouTubeRefreshText);
+
+            var thumbnails = new List<YouTubeVideo>();
+            var reopened = new VideoSectionViewModel(() => CancellationToken.None, () => _context.Factory, service.ReadCachedVideosAsync,
+                token => service.RefreshAsync(false, token), (items, token) => { thumbnails.AddRange(items); return Task.CompletedTask; },
+                service.IsStale, () => Task.FromResult(options), _ => Task.CompletedTask);
+            _context.Factory.Run(() => reopened.ActivateTabAsync());
+            Assert.Equal(reopened.YouTubeVideos, thumbnails);
+            Assert.Equal(2, thumbnails.Count);
         }
     }
 }
