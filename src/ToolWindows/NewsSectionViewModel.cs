@@ -136,7 +136,8 @@ namespace StartScreen.ToolWindows
 
         internal async Task LoadAsync(CancellationToken cancellationToken)
         {
-            var token = CreateWorkCancellation(cancellationToken).Token;
+            using var work = CreateWorkCancellation(cancellationToken);
+            var token = work.Token;
 
             try
             {
@@ -190,9 +191,9 @@ namespace StartScreen.ToolWindows
             // and status; the superseded call exits through the OperationCanceledException
             // handler.
             _refreshCancellation?.Cancel();
-            _refreshCancellation = CreateWorkCancellation(cancellationToken);
+            var request = _refreshCancellation = CreateWorkCancellation(cancellationToken);
 
-            var token = _refreshCancellation.Token;
+            var token = request.Token;
             var factory = _getTaskFactory();
 
             // Cancellation is checked again after each await because Cancel or Dispose may run
@@ -234,6 +235,7 @@ namespace StartScreen.ToolWindows
                 // finishes late cannot drop the source of a newer refresh that replaced it.
                 if (_refreshCancellation?.Token == token)
                     _refreshCancellation = null;
+                request.Dispose();
             }
         }
 

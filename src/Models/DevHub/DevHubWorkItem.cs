@@ -382,7 +382,7 @@ namespace StartScreen.Models.DevHub
                 Detail = build.RepoDisplayName,
                 StatusText = "Build " + build.Status,
                 DurationText = build.DurationText,
-                NextActionText = build.Status == "failure" ? build.FailureSummary : null,
+                NextActionText = string.Equals(build.Status, "failure", StringComparison.OrdinalIgnoreCase) ? build.FailureSummary : null,
                 StatusDetails = string.IsNullOrWhiteSpace(build.Branch) ? build.FailureSummary :
                     string.Join(Environment.NewLine, new[] { "Branch: " + build.Branch, build.FailureSummary }
                         .Where(value => !string.IsNullOrWhiteSpace(value))),
