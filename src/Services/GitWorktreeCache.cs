@@ -62,15 +62,15 @@ namespace StartScreen.Services
 
             Task<IReadOnlyList<GitWorktreeInfo>> request;
             // Only one read runs per repository. A canceled or failed read is replaced, so a later
-            // caller is not handed that cancellation or error.
+            // caller is not handed that cancellation or error. Caller tokens are not passed in, so
+            // one caller cancelling cannot stop a read that others share; Git's own five-second
+            // limit bounds it instead.
             lock (_gate)
                 if (!_requests.TryGetValue(sharedKey, out request) || request.IsCanceled || request.IsFaulted)
-                    _requests[sharedKey] = request = ReadAsync(directory, token);
+                    _requests[sharedKey] = request = ReadAsync(directory, CancellationToken.None);
             // ForWorkspace returns copies, so marking the current worktree never alters the shared
-            // result.
-            try { return GitWorktreeService.ForWorkspace(await request.WithCancellation(token), directory); }
-            // The shared read ran on the token of a caller that has since been canceled: read again.
-            catch (OperationCanceledException) when (request.IsCanceled && !token.IsCancellationRequested) { return await GetAsync(workspacePath, token); }
+            // result. This caller can stop waiting without cancelling the shared read.
+            return GitWorktreeService.ForWorkspace(await request.WithCancellation(token), directory);
         }
 
         private async Task<IReadOnlyList<GitWorktreeInfo>> ReadAsync(string directory, CancellationToken token)
