@@ -1,3 +1,4 @@
+using StartScreen.Helpers;
 using StartScreen.Models;
 using StartScreen.Models.DevHub;
 using System;
@@ -290,47 +291,8 @@ namespace StartScreen.ToolWindows.Controls
                 return;
             }
 
-            // Removes items that no longer appear first, walking backwards so removals do not
-            // shift indexes still to be visited.
-            var retained = new HashSet<DevHubWorkItem>(items);
-            for (int i = collection.Count - 1; i >= 0; i--)
-            {
-                if (!retained.Contains(collection[i]))
-                {
-                    collection.RemoveAt(i);
-                }
-            }
-
-            for (int i = 0; i < items.Count; i++)
-            {
-                if (i < collection.Count && ReferenceEquals(collection[i], items[i]))
-                {
-                    continue;
-                }
-
-                // Searching only past i is enough because positions before i already match items.
-                int currentIndex = i + 1;
-                while (currentIndex < collection.Count && !ReferenceEquals(collection[currentIndex], items[i]))
-                {
-                    currentIndex++;
-                }
-
-                if (currentIndex < collection.Count)
-                {
-                    collection.Move(currentIndex, i);
-                }
-                else
-                {
-                    collection.Insert(i, items[i]);
-                }
-            }
-
-            // Trims whatever is left beyond the target length, which can happen when the same
-            // instance appears more than once.
-            while (collection.Count > items.Count)
-            {
-                collection.RemoveAt(collection.Count - 1);
-            }
+            // Rows compare by reference, as DevHubWorkItem keeps the default equality.
+            CollectionSynchronization.Synchronize(collection, items);
         }
 
         private void OnPropertyChanged(string name)
