@@ -24,42 +24,42 @@ internal sealed class DevHubWorkItemMenu
     {
         var menu = Current;
         // Hidden whenever no menu is current. The arms use Item with !, so Item must be set
-        // whenever Current is. Continue in Copilot (295) also needs a session id.
+        // whenever Current is. Continue in Copilot (DevHubNewCopilotChat) also needs a session id.
         command.Visible = menu != null && id switch
         {
-            289 => CopilotWorkItemPrompt.CanStartChat(menu.Item),
-            295 => CopilotWorkItemPrompt.CanStartChat(menu.Item) && menu.CopilotSessionId != null,
-            293 => menu.Item!.IsPullRequest &&
+            PackageIds.DevHubFixWithCopilot => CopilotWorkItemPrompt.CanStartChat(menu.Item),
+            PackageIds.DevHubNewCopilotChat => CopilotWorkItemPrompt.CanStartChat(menu.Item) && menu.CopilotSessionId != null,
+            PackageIds.DevHubReviewInVisualStudio => menu.Item!.IsPullRequest &&
                    Uri.TryCreate(menu.Item.WebUrl, UriKind.Absolute, out var pullRequestUrl) &&
                    PullRequestNavigationService.IsNativePullRequestUrl(pullRequestUrl),
-            294 => menu.Item!.IsPullRequest && !menu.Item.IsCompleted &&
+            PackageIds.DevHubRequestCopilotReview => menu.Item!.IsPullRequest && !menu.Item.IsCompleted &&
                    CopilotReviewService.Supports(menu.Item.WebUrl),
-            291 => !menu.IsScoped,
-            292 => menu.IsScoped,
-            298 => !menu.Item!.IsSnoozed,
+            PackageIds.DevHubScopeToRepo => !menu.IsScoped,
+            PackageIds.DevHubShowAllRepos => menu.IsScoped,
+            PackageIds.DevHubSnoozeItemDay => !menu.Item!.IsSnoozed,
             _ => true
         };
-        // Show all repos (292) needs nothing more and scope (291) needs a repository identifier.
+        // Show all repos needs nothing more and scope needs a repository identifier.
         // Every other command needs a non-blank web URL, so an item with an empty URL shows those
         // entries disabled.
-        command.Enabled = command.Visible && (id == 292 ||
-                                              (id == 291
+        command.Enabled = command.Visible && (id == PackageIds.DevHubShowAllRepos ||
+                                              (id == PackageIds.DevHubScopeToRepo
                                                   ? menu!.Item!.RepoIdentifier != null
                                                   : !string.IsNullOrWhiteSpace(menu!.Item!.WebUrl)));
 
         // Text is set even when the command is hidden. A null identifier gives "Scope to " with no
         // name.
-        if (id == 291)
+        if (id == PackageIds.DevHubScopeToRepo)
         {
             command.Text = "Scope to " + menu?.Item!.RepoIdentifier?.Repo;
         }
 
-        if (id == 288)
+        if (id == PackageIds.DevHubOpenInBrowser)
         {
             command.Text = menu?.Item!.IsPullRequest == true ? "Review on the web" : "Open in Browser";
         }
 
-        if (id == 289)
+        if (id == PackageIds.DevHubFixWithCopilot)
         {
             // Without a session, the label depends on the item: failed builds say Investigate and
             // the rest say Fix.
@@ -68,13 +68,14 @@ internal sealed class DevHubWorkItemMenu
                 : "Continue in Copilot";
         }
 
-        if (id == 296)
+        if (id == PackageIds.DevHubPinItem)
         {
             command.Text = menu?.Item!.IsPinned == true ? "Unpin from Attention" : "Pin to Attention";
         }
 
-        // 297 toggles snooze; 298 shows only while the item is not snoozed.
-        if (id == 297)
+        // DevHubSnoozeItem toggles snooze; DevHubSnoozeItemDay shows only while the item is not
+        // snoozed.
+        if (id == PackageIds.DevHubSnoozeItem)
         {
             command.Text = menu?.Item!.IsSnoozed == true ? "Unsnooze item" : "Snooze for 1 hour";
         }
@@ -86,157 +87,157 @@ internal sealed class DevHubWorkItemMenu
         return (Current ?? throw new InvalidOperationException("The activity context menu is no longer available.")).ExecuteActionAsync!(id);
     }
 
-    [Command(293)]
+    [Command(PackageIds.DevHubReviewInVisualStudio)]
     internal sealed class DevHubReviewInVisualStudio : BaseCommand<DevHubReviewInVisualStudio>
     {
         protected override void BeforeQueryStatus(EventArgs e)
         {
-            Update(Command, 293);
+            Update(Command, PackageIds.DevHubReviewInVisualStudio);
         }
 
         protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
         {
-            return DevHubWorkItemMenu.ExecuteAsync(293);
+            return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubReviewInVisualStudio);
         }
     }
 
-    [Command(294)]
+    [Command(PackageIds.DevHubRequestCopilotReview)]
     internal sealed class DevHubRequestCopilotReview : BaseCommand<DevHubRequestCopilotReview>
     {
         protected override void BeforeQueryStatus(EventArgs e)
         {
-            Update(Command, 294);
+            Update(Command, PackageIds.DevHubRequestCopilotReview);
         }
 
         protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
         {
-            return DevHubWorkItemMenu.ExecuteAsync(294);
+            return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubRequestCopilotReview);
         }
     }
 }
 
-[Command(288)]
+[Command(PackageIds.DevHubOpenInBrowser)]
 internal sealed class DevHubOpenInBrowser : BaseCommand<DevHubOpenInBrowser>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 288);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubOpenInBrowser);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(288);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubOpenInBrowser);
     }
 }
 
-[Command(289)]
+[Command(PackageIds.DevHubFixWithCopilot)]
 internal sealed class DevHubFixWithCopilot : BaseCommand<DevHubFixWithCopilot>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 289);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubFixWithCopilot);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(289);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubFixWithCopilot);
     }
 }
 
-[Command(290)]
+[Command(PackageIds.DevHubCopyUrl)]
 internal sealed class DevHubCopyUrl : BaseCommand<DevHubCopyUrl>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 290);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubCopyUrl);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(290);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubCopyUrl);
     }
 }
 
-[Command(291)]
+[Command(PackageIds.DevHubScopeToRepo)]
 internal sealed class DevHubScopeToRepo : BaseCommand<DevHubScopeToRepo>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 291);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubScopeToRepo);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(291);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubScopeToRepo);
     }
 }
 
-[Command(292)]
+[Command(PackageIds.DevHubShowAllRepos)]
 internal sealed class DevHubShowAllRepos : BaseCommand<DevHubShowAllRepos>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 292);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubShowAllRepos);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(292);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubShowAllRepos);
     }
 }
 
-[Command(296)]
+[Command(PackageIds.DevHubPinItem)]
 internal sealed class DevHubPinItem : BaseCommand<DevHubPinItem>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 296);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubPinItem);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(296);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubPinItem);
     }
 }
 
-[Command(297)]
+[Command(PackageIds.DevHubSnoozeItem)]
 internal sealed class DevHubSnoozeItem : BaseCommand<DevHubSnoozeItem>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 297);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubSnoozeItem);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(297);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubSnoozeItem);
     }
 }
 
-[Command(298)]
+[Command(PackageIds.DevHubSnoozeItemDay)]
 internal sealed class DevHubSnoozeItemDay : BaseCommand<DevHubSnoozeItemDay>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 298);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubSnoozeItemDay);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(298);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubSnoozeItemDay);
     }
 }
 
-[Command(295)]
+[Command(PackageIds.DevHubNewCopilotChat)]
 internal sealed class DevHubNewCopilotChat : BaseCommand<DevHubNewCopilotChat>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        DevHubWorkItemMenu.Update(Command, 295);
+        DevHubWorkItemMenu.Update(Command, PackageIds.DevHubNewCopilotChat);
     }
 
     protected override Task ExecuteAsync(OleMenuCmdEventArgs e)
     {
-        return DevHubWorkItemMenu.ExecuteAsync(295);
+        return DevHubWorkItemMenu.ExecuteAsync(PackageIds.DevHubNewCopilotChat);
     }
 }

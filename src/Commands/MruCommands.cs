@@ -51,47 +51,48 @@ internal sealed class MruItemMenu
         // one that is also prunable and unlocked.
         command.Visible = menu != null && id switch
         {
-            304 or 305 or 306 or 307 or 310 => menu.Selection!.Count == 1,
-            4100 => menu.Selection!.Count == 1 &&
+            PackageIds.MruOpen or PackageIds.MruOpenNewInstance or PackageIds.MruOpenFolder or
+                PackageIds.MruOpenTerminal or PackageIds.MruCopyPath => menu.Selection!.Count == 1,
+            PackageIds.MruWorktreesMenu => menu.Selection!.Count == 1 &&
                     menu.Worktrees.Any(worktree => !worktree.IsCurrent && !worktree.IsBare),
-            315 => menu.Selection!.Count == 1 && menu.Worktrees.Any(worktree =>
+            PackageIds.MruPruneWorktrees => menu.Selection!.Count == 1 && menu.Worktrees.Any(worktree =>
                        worktree.IsPrunable && !worktree.IsLocked && !worktree.IsBare &&
                        !worktree.IsCurrent),
-            316 => menu.Selection!.Count == 1,
-            309 => menu.Item!.HasCopilotChatSessions,
+            PackageIds.MruNewChat => menu.Selection!.Count == 1,
+            PackageIds.MruDeleteChats => menu.Item!.HasCopilotChatSessions,
             _ => true
         };
         // Pull and fetch are both disabled while either one runs. They also need a branch with no
         // operation in progress. Remove tags needs at least one selected item that has tags.
         command.Enabled = command.Visible && id switch
         {
-            308 or 317 =>
+            PackageIds.MruGitPull or PackageIds.MruGitFetch =>
                 !menu!.IsPulling && !menu.IsFetching && menu.Item!.HasGitBranch && !menu.Item.HasCurrentOperation,
-            314 => menu!.Selection!.Any(item => item.HasTags),
-            316 => menu!.Item!.Exists,
+            PackageIds.MruRemoveTags => menu!.Selection!.Any(item => item.HasTags),
+            PackageIds.MruNewChat => menu!.Item!.Exists,
             _ => true
         };
-        if (id == 311)
+        if (id == PackageIds.MruPin)
         {
             command.Text = menu?.Item!.IsPinned == true ? "Unpin" : "Pin";
         }
 
-        if (id == 308)
+        if (id == PackageIds.MruGitPull)
         {
             command.Text = menu?.IsPulling == true ? "Pulling..." : "Git Pull";
         }
 
-        if (id == 317)
+        if (id == PackageIds.MruGitFetch)
         {
             command.Text = menu?.IsFetching == true ? "Fetching..." : "Git Fetch";
         }
 
-        if (id is 313 or 314)
+        if (id is PackageIds.MruAddTags or PackageIds.MruRemoveTags)
         {
             // No menu counts as zero. With three items selected the label reads "Add tags (3
             // projects)...", and with one it reads just "Add tags...".
             var count = menu?.Selection!.Count ?? 0;
-            command.Text = (id == 313 ? "Add tags" : "Remove tags") +
+            command.Text = (id == PackageIds.MruAddTags ? "Add tags" : "Remove tags") +
                            (count > 1 ? $" ({count} projects)..." : "...");
         }
     }
@@ -103,72 +104,72 @@ internal sealed class MruItemMenu
     }
 }
 
-[Command(304)]
+[Command(PackageIds.MruOpen)]
 internal sealed class MruOpen : MruItemCommand<MruOpen>
 {
 }
 
-[Command(305)]
+[Command(PackageIds.MruOpenNewInstance)]
 internal sealed class MruOpenNewInstance : MruItemCommand<MruOpenNewInstance>
 {
 }
 
-[Command(306)]
+[Command(PackageIds.MruOpenFolder)]
 internal sealed class MruOpenFolder : MruItemCommand<MruOpenFolder>
 {
 }
 
-[Command(307)]
+[Command(PackageIds.MruOpenTerminal)]
 internal sealed class MruOpenTerminal : MruItemCommand<MruOpenTerminal>
 {
 }
 
-[Command(308)]
+[Command(PackageIds.MruGitPull)]
 internal sealed class MruGitPull : MruItemCommand<MruGitPull>
 {
 }
 
-[Command(317)]
+[Command(PackageIds.MruGitFetch)]
 internal sealed class MruGitFetch : MruItemCommand<MruGitFetch>
 {
 }
 
-[Command(309)]
+[Command(PackageIds.MruDeleteChats)]
 internal sealed class MruDeleteChats : MruItemCommand<MruDeleteChats>
 {
 }
 
-[Command(310)]
+[Command(PackageIds.MruCopyPath)]
 internal sealed class MruCopyPath : MruItemCommand<MruCopyPath>
 {
 }
 
-[Command(311)]
+[Command(PackageIds.MruPin)]
 internal sealed class MruPin : MruItemCommand<MruPin>
 {
 }
 
-[Command(312)]
+[Command(PackageIds.MruRemove)]
 internal sealed class MruRemove : MruItemCommand<MruRemove>
 {
 }
 
-[Command(313)]
+[Command(PackageIds.MruAddTags)]
 internal sealed class MruAddTags : MruItemCommand<MruAddTags>
 {
 }
 
-[Command(314)]
+[Command(PackageIds.MruRemoveTags)]
 internal sealed class MruRemoveTags : MruItemCommand<MruRemoveTags>
 {
 }
 
-[Command(315)]
+[Command(PackageIds.MruPruneWorktrees)]
 internal sealed class MruPruneWorktrees : MruItemCommand<MruPruneWorktrees>
 {
 }
 
-[Command(316)]
+[Command(PackageIds.MruNewChat)]
 internal sealed class MruNewChat : MruItemCommand<MruNewChat>
 {
 }
@@ -176,19 +177,19 @@ internal sealed class MruNewChat : MruItemCommand<MruNewChat>
 /// <summary>
 /// Submenu anchor only: it sets visibility through Update and has no action of its own.
 /// </summary>
-[Command(4100)]
+[Command(PackageIds.MruWorktreesMenu)]
 internal sealed class MruWorktrees : BaseCommand<MruWorktrees>
 {
     protected override void BeforeQueryStatus(EventArgs e)
     {
-        MruItemMenu.Update(Command, 4100);
+        MruItemMenu.Update(Command, PackageIds.MruWorktreesMenu);
     }
 }
 
 /// <summary>
 /// One menu entry is built per worktree returned by GetItems.
 /// </summary>
-[Command(8192)]
+[Command(PackageIds.MruOpenWorktree)]
 internal sealed class MruOpenWorktree : BaseDynamicCommand<MruOpenWorktree, GitWorktreeInfo>
 {
     protected override IReadOnlyList<GitWorktreeInfo> GetItems() => WorktreeCommands.GetItems();

@@ -33,34 +33,34 @@ namespace StartScreen.Tests
         public void Update_ShowsAndNamesTheCommandsThatFitTheItem()
         {
             DevHubWorkItemMenu.Current = null;
-            Assert.False(Query(288).Visible);
+            Assert.False(Query(PackageIds.DevHubOpenInBrowser).Visible);
             var gitHub = DevHubWorkItem.GetOwnPullRequests(new[] { Pr("7", 1, mine: true) }).Single();
             DevHubWorkItemMenu.Current = new DevHubWorkItemMenu { Item = gitHub };
-            Assert.Equal("Review on the web", Query(288).Text);
-            Assert.True(Query(289).Visible && Query(289).Enabled);
-            Assert.Equal("Fix with Copilot", Query(289).Text);
-            Assert.False(Query(295).Visible);
-            Assert.True(Query(293).Visible && Query(294).Visible);
-            Assert.Equal("Scope to app", Query(291).Text);
-            Assert.False(Query(292).Visible);
-            Assert.Equal("Pin to Attention", Query(296).Text);
-            Assert.Equal("Snooze for 1 hour", Query(297).Text);
+            Assert.Equal("Review on the web", Query(PackageIds.DevHubOpenInBrowser).Text);
+            Assert.True(Query(PackageIds.DevHubFixWithCopilot).Visible && Query(PackageIds.DevHubFixWithCopilot).Enabled);
+            Assert.Equal("Fix with Copilot", Query(PackageIds.DevHubFixWithCopilot).Text);
+            Assert.False(Query(PackageIds.DevHubNewCopilotChat).Visible);
+            Assert.True(Query(PackageIds.DevHubReviewInVisualStudio).Visible && Query(PackageIds.DevHubRequestCopilotReview).Visible);
+            Assert.Equal("Scope to app", Query(PackageIds.DevHubScopeToRepo).Text);
+            Assert.False(Query(PackageIds.DevHubShowAllRepos).Visible);
+            Assert.Equal("Pin to Attention", Query(PackageIds.DevHubPinItem).Text);
+            Assert.Equal("Snooze for 1 hour", Query(PackageIds.DevHubSnoozeItem).Text);
 
             DevHubWorkItemMenu.Current = new DevHubWorkItemMenu { Item = gitHub, IsScoped = true, CopilotSessionId = "s" };
-            Assert.Equal("Continue in Copilot", Query(289).Text);
-            Assert.True(Query(295).Visible && Query(292).Enabled);
-            Assert.False(Query(291).Visible);
+            Assert.Equal("Continue in Copilot", Query(PackageIds.DevHubFixWithCopilot).Text);
+            Assert.True(Query(PackageIds.DevHubNewCopilotChat).Visible && Query(PackageIds.DevHubShowAllRepos).Enabled);
+            Assert.False(Query(PackageIds.DevHubScopeToRepo).Visible);
 
             var azure = DevHubWorkItem.GetOwnPullRequests(new[] { Pr("2", 1, AdoRepo, mine: true) }).Single();
             DevHubWorkItemMenu.Current = new DevHubWorkItemMenu { Item = azure };
-            Assert.True(Query(293).Visible);
-            Assert.False(Query(294).Visible);
+            Assert.True(Query(PackageIds.DevHubReviewInVisualStudio).Visible);
+            Assert.False(Query(PackageIds.DevHubRequestCopilotReview).Visible);
 
             var session = DevHubWorkItem.GetCopilotItems(new[] { Session("s", 1) }, false).Single();
             DevHubWorkItemMenu.Current = new DevHubWorkItemMenu { Item = session, CopilotSessionId = "s" };
-            Assert.False(Query(289).Visible);
-            Assert.True(Query(288).Visible);
-            Assert.False(Query(288).Enabled || Query(296).Enabled || Query(291).Enabled);
+            Assert.False(Query(PackageIds.DevHubFixWithCopilot).Visible);
+            Assert.True(Query(PackageIds.DevHubOpenInBrowser).Visible);
+            Assert.False(Query(PackageIds.DevHubOpenInBrowser).Enabled || Query(PackageIds.DevHubPinItem).Enabled || Query(PackageIds.DevHubScopeToRepo).Enabled);
         }
 
         [Fact]
@@ -90,35 +90,35 @@ namespace StartScreen.Tests
                 _context.Factory.Run(() => DevHubWorkItemMenu.ExecuteAsync(id));
             }
 
-            Run(296, viewModel.DevHub.MyWorkItems.Single());
+            Run(PackageIds.DevHubPinItem, viewModel.DevHub.MyWorkItems.Single());
             Assert.True(viewModel.DevHub.MyWorkItems.Single().IsPinned);
             Assert.Contains("\"IsPinned\":true", options.DevHubItemPreferences);
-            Run(291, viewModel.DevHub.MyWorkItems.Single());
+            Run(PackageIds.DevHubScopeToRepo, viewModel.DevHub.MyWorkItems.Single());
             Assert.Equal("contoso/app", viewModel.DevHubScope);
             Assert.True(viewModel.DevHub.IsIncomingEmpty);
-            Run(292, viewModel.DevHub.MyWorkItems.Single());
+            Run(PackageIds.DevHubShowAllRepos, viewModel.DevHub.MyWorkItems.Single());
             Assert.Null(viewModel.DevHubScope);
-            Run(297, viewModel.DevHub.IncomingItems.Single());
+            Run(PackageIds.DevHubSnoozeItem, viewModel.DevHub.IncomingItems.Single());
             Assert.True(viewModel.DevHub.IsIncomingEmpty);
-            Run(298, viewModel.DevHub.MyWorkItems.Single());
+            Run(PackageIds.DevHubSnoozeItemDay, viewModel.DevHub.MyWorkItems.Single());
             Assert.True(viewModel.DevHub.IsMyWorkEmpty);
             Assert.Contains("SnoozedUntilUtc", options.DevHubItemPreferences);
 
             var item = DevHubWorkItem.GetOwnPullRequests(new[] { Pr("7", 1, mine: true) }).Single();
-            Run(289, item);
+            Run(PackageIds.DevHubFixWithCopilot, item);
             Assert.StartsWith("Help me finish this pull request", chats.Single().Prompt);
             Assert.EndsWith("Link: https://github.com/contoso/app/pull/7", chats.Single().Prompt);
 
-            Run(294, item);
+            Run(PackageIds.DevHubRequestCopilotReview, item);
             Assert.Equal("https://api.github.com/repos/contoso/app/pulls/7/requested_reviewers", request.RequestUri.AbsoluteUri);
             Assert.Equal("Bearer secret", request.Headers.Authorization.ToString());
             Assert.Equal("{\"reviewers\":[\"copilot-pull-request-reviewer[bot]\"]}", body);
             Assert.Empty(errors);
             status = (HttpStatusCode)422;
-            Run(294, item);
+            Run(PackageIds.DevHubRequestCopilotReview, item);
             Assert.Equal("The DevHub action could not be completed. GitHub could not request a Copilot review (HTTP 422).", errors.Single());
 
-            Run(288, item);
+            Run(PackageIds.DevHubOpenInBrowser, item);
             Assert.Equal(item.WebUrl, opened.Single());
         }
 

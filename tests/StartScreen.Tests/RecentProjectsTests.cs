@@ -97,7 +97,7 @@ namespace StartScreen.Tests
         public void Update_FollowsTheSelectionTheWorktreesAndTheRunningGitCommands()
         {
             MruItemMenu.Current = null;
-            Assert.False(Query(304).Visible || Query(313).Visible);
+            Assert.False(Query(PackageIds.MruOpen).Visible || Query(PackageIds.MruAddTags).Visible);
             var work = new MruItem { Path = _work, Type = MruItemType.Folder };
             work.SetLocalDetails(new GitStatus { BranchName = "main" }, exists: true);
             var tagged = new MruItem { Path = _solution, Tags = new[] { "api" } };
@@ -105,24 +105,24 @@ namespace StartScreen.Tests
             var worktrees = GitWorktreeService.Parse("worktree /r\0branch refs/heads/main\0\0worktree /w\0branch refs/heads/old\0prunable gone\0\0", "/r");
             MruItemMenu.Current = new MruItemMenu { Item = work, Selection = new[] { work }, Worktrees = worktrees };
 
-            Assert.True(Query(304).Visible && Query(4100).Visible && Query(315).Visible && Query(316).Enabled);
-            Assert.False(Query(309).Visible || Query(314).Enabled);
-            Assert.Equal("Git Pull", Query(308).Text);
-            Assert.Equal("Pin", Query(311).Text);
-            Assert.Equal("Add tags...", Query(313).Text);
+            Assert.True(Query(PackageIds.MruOpen).Visible && Query(PackageIds.MruWorktreesMenu).Visible && Query(PackageIds.MruPruneWorktrees).Visible && Query(PackageIds.MruNewChat).Enabled);
+            Assert.False(Query(PackageIds.MruDeleteChats).Visible || Query(PackageIds.MruRemoveTags).Enabled);
+            Assert.Equal("Git Pull", Query(PackageIds.MruGitPull).Text);
+            Assert.Equal("Pin", Query(PackageIds.MruPin).Text);
+            Assert.Equal("Add tags...", Query(PackageIds.MruAddTags).Text);
             Assert.Equal(new[] { "old - w (prunable)" }, WorktreeCommands.GetItems().Where(item => !item.IsCurrent).Select(item => item.MenuText));
 
             MruItemMenu.Current = new MruItemMenu { Item = work, Selection = new[] { work, tagged }, Worktrees = worktrees, IsFetching = true };
-            Assert.False(Query(304).Visible || Query(4100).Visible || Query(315).Visible);
-            Assert.True(Query(314).Enabled && Query(312).Visible);
-            Assert.Equal("Remove tags (2 projects)...", Query(314).Text);
-            Assert.Equal("Fetching...", Query(317).Text);
-            Assert.False(Query(308).Enabled || Query(317).Enabled);
+            Assert.False(Query(PackageIds.MruOpen).Visible || Query(PackageIds.MruWorktreesMenu).Visible || Query(PackageIds.MruPruneWorktrees).Visible);
+            Assert.True(Query(PackageIds.MruRemoveTags).Enabled && Query(PackageIds.MruRemove).Visible);
+            Assert.Equal("Remove tags (2 projects)...", Query(PackageIds.MruRemoveTags).Text);
+            Assert.Equal("Fetching...", Query(PackageIds.MruGitFetch).Text);
+            Assert.False(Query(PackageIds.MruGitPull).Enabled || Query(PackageIds.MruGitFetch).Enabled);
             Assert.Empty(WorktreeCommands.GetItems());
 
             work.HasCopilotChatSessions = true;
             MruItemMenu.Current = new MruItemMenu { Item = tagged, Selection = new[] { tagged } };
-            Assert.False(Query(316).Enabled || Query(308).Enabled || Query(309).Visible);
+            Assert.False(Query(PackageIds.MruNewChat).Enabled || Query(PackageIds.MruGitPull).Enabled || Query(PackageIds.MruDeleteChats).Visible);
         }
 
         [Fact]
@@ -152,29 +152,29 @@ namespace StartScreen.Tests
             Git(_other, "add .");
             Git(_other, "-c user.name=T -c user.email=t@example.test commit -m second");
             Git(_other, "push origin main");
-            Run(317, work);
+            Run(PackageIds.MruGitFetch, work);
             Assert.Equal("main \u21931", work.GitText);
-            Run(308, work, Item(viewModel, _solution), work);
+            Run(PackageIds.MruGitPull, work, Item(viewModel, _solution), work);
             Assert.StartsWith("Could not complete the project action. git pull --no-edit failed. fatal: not a git repository", errors.Single());
             Assert.Equal("main", work.GitText);
             Assert.Equal(Git(_other, "rev-parse HEAD").Trim(), work.HeadCommitId);
 
             _context.Factory.Run(() => viewModel.SetRecentMenuAsync(work, new[] { work }));
             Assert.True(MruItemMenu.Current.Worktrees.Single(item => !item.IsCurrent).IsPrunable);
-            Run(315, work);
+            Run(PackageIds.MruPruneWorktrees, work);
             _context.Factory.Run(() => viewModel.SetRecentMenuAsync(work, new[] { work }));
             Assert.Single(MruItemMenu.Current.Worktrees);
 
             var missing = Item(viewModel, _missing);
-            Run(311, missing, missing, work);
+            Run(PackageIds.MruPin, missing, missing, work);
             Assert.Equal(new[] { "Pinned" }, viewModel.RecentGroups.Select(group => group.GroupName).Take(1));
             Assert.Equal(3, viewModel.RecentGroups[0].Items.Count);
-            Run(312, missing);
+            Run(PackageIds.MruRemove, missing);
             Assert.DoesNotContain(missing, viewModel.RecentItems);
             Assert.DoesNotContain("gone", _options.ExtendedMruItems);
             Assert.DoesNotContain("gone", _options.PinnedItems);
 
-            Run(313, work, work, Item(viewModel, _solution));
+            Run(PackageIds.MruAddTags, work, work, Item(viewModel, _solution));
             Assert.Equal((2, false), edits.Single());
             Assert.True(_context.Factory.Run(() => viewModel.ChangeWorkspaceTagsAsync(new[] { work }, "ui, API", remove: false)));
             viewModel.BeginTagEdit();
@@ -184,10 +184,10 @@ namespace StartScreen.Tests
             Assert.False(_context.Factory.Run(() => viewModel.ChangeWorkspaceTagsAsync(new[] { work }, ", ", remove: true)));
             Assert.Equal("Select projects and at least one tag.", errors.Last());
 
-            Run(309, work);
+            Run(PackageIds.MruDeleteChats, work);
             Assert.Contains("cannot delete them", errors.Last());
 
-            Run(304, Item(viewModel, _solution));
+            Run(PackageIds.MruOpen, Item(viewModel, _solution));
             Assert.Equal(_solution, opened.Single());
             Assert.Equal(_solution, RecentProjectsStore.Read(_options.ExtendedMruItems)[0].Path);
             Assert.Single(_context.Factory.Run(() => WorkspaceVisitHistory.ReadAsync(Path.Combine(_folder.Path, "visits.json"), CancellationToken.None)));
