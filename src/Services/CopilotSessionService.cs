@@ -233,9 +233,8 @@ sealed class CopilotHarnessAdapter : IDisposable
             throw new NotSupportedException("The installed Copilot contract does not expose the expected observable.");
         }
 
-        var observable = observableInterface;
         var adapter = Activator.CreateInstance(
-            typeof(Observer<>).MakeGenericType(observable.GetGenericArguments()),
+            typeof(Observer<>).MakeGenericType(observableInterface.GetGenericArguments()),
             new Action<object>(value =>
             {
                 // With coalesce, only the first value in a burst schedules a dispatch; later
@@ -267,7 +266,7 @@ sealed class CopilotHarnessAdapter : IDisposable
                     if (active) onCompleted?.Invoke();
                 });
             }))!;
-        var subscription = (IDisposable)observable.GetMethod("Subscribe").Invoke(source, new[] { adapter });
+        var subscription = (IDisposable)observableInterface.GetMethod("Subscribe").Invoke(source, new[] { adapter });
         return new CallbackDisposable(() =>
         {
             // Clearing active first stops callbacks already queued on the dispatcher from running

@@ -224,10 +224,9 @@ namespace StartScreen.Services
                 // snapshot is empty.
                 await Task.WhenAll(Enumerable.Range(0, Math.Min(_concurrency, candidates.Length)).Select(WorkerAsync));
                 cancellationToken.ThrowIfCancellationRequested();
-                var tickets = candidateTickets;
                 var snapshot = new FeedbackSnapshot(
                     principalId,
-                    tickets.Where(ticket => ticket != null).OrderByDescending(ticket => ticket.UpdatedUtc).ThenByDescending(ticket => ticket.Id).Take(MaximumTicketCount).ToArray(),
+                    candidateTickets.Where(ticket => ticket != null).OrderByDescending(ticket => ticket.UpdatedUtc).ThenByDescending(ticket => ticket.Id).Take(MaximumTicketCount).ToArray(),
                     _utcNow());
                 if (_diskCache != null)
                 {
@@ -315,7 +314,7 @@ namespace StartScreen.Services
             var title = WebUtility.HtmlDecode(_htmlTags.Replace(item.GetProperty("title").GetString() ?? string.Empty, string.Empty)).Trim();
             if (string.IsNullOrEmpty(title)) throw new InvalidDataException("Developer Community returned an empty ticket title.");
             var state = item.GetProperty("state").GetString();
-            var ticket = new FeedbackTicket
+            return new FeedbackTicket
             {
                 Id = id,
                 Title = title,
@@ -332,7 +331,6 @@ namespace StartScreen.Services
                 IsUpvotedByUser = upvotedByUser,
                 UpdatedUtc = item.GetProperty("lastModifiedUtc").GetDateTime().ToUniversalTime()
             };
-            return ticket;
         }
 
         private async Task<JsonDocument> SendAsync(string path, string token, object body, CancellationToken cancellationToken)

@@ -44,7 +44,6 @@ namespace StartScreen.Services
         internal async Task LoadAsync(CancellationToken cancellationToken)
         {
             Exception loadFailure = null;
-            bool hasFailure = false;
             await TaskScheduler.Default.SwitchTo(true);
             try
             {
@@ -62,10 +61,9 @@ namespace StartScreen.Services
             catch (Exception failure)
             {
                 loadFailure = failure;
-                hasFailure = true;
             }
             // Failures are logged, not thrown, so the details can be rebuilt in the background.
-            if (hasFailure)
+            if (loadFailure != null)
             {
                 await loadFailure.LogAsync();
                 OutputLog.Info("Workspace", "Cached recent-project details are unavailable. Rebuilding them in the background.");
@@ -135,14 +133,13 @@ namespace StartScreen.Services
             // Only entries for the given items are written, so projects dropped from the list also
             // leave the file.
             var retained = new HashSet<string>(items.Select(item => item.Path), StringComparer.OrdinalIgnoreCase);
-            var snapshot = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(_entries.Values, entry => retained.Contains(entry.Path)),
-                entry => new Entry
+            var snapshot = _entries.Values.Where(entry => retained.Contains(entry.Path))
+                .Select(entry => new Entry
                 {
                     Path = entry.Path, Type = entry.Type, UpdatedUtc = entry.UpdatedUtc,
                     SummaryUpdatedUtc = entry.SummaryUpdatedUtc, ActivityContext = entry.ActivityContext,
                     Metadata = entry.Metadata
-                }));
+                }).ToArray();
             // Only cancellation requested by the caller propagates. Other failures are logged.
             try
             {

@@ -99,7 +99,6 @@ namespace StartScreen.ToolWindows
       RefreshState.IsLoading = true;
       OnPropertyChanged(nameof(IsRefreshingEvents));
       SetStatus(null);
-      CancellationToken requestToken;
 
       try
       {
@@ -108,8 +107,7 @@ namespace StartScreen.ToolWindows
         // The feed call may resume off the main thread. Switching with the request token throws
         // once the request is cancelled, so a result that is no longer wanted is never applied.
         await factory.SwitchToMainThreadAsync(request.Token);
-        requestToken = request.Token;
-        requestToken.ThrowIfCancellationRequested();
+        request.Token.ThrowIfCancellationRequested();
         Events.Synchronize(result.Events);
         RefreshState.HasRefreshed = true;
         RefreshState.IsCached = result.IsCached;
@@ -125,8 +123,7 @@ namespace StartScreen.ToolWindows
         int failures = await _loadThumbnailsAsync(result.Events, request.Token);
 
         await factory.SwitchToMainThreadAsync(request.Token);
-        requestToken = request.Token;
-        requestToken.ThrowIfCancellationRequested();
+        request.Token.ThrowIfCancellationRequested();
 
         if (failures > 0)
         {
