@@ -153,7 +153,7 @@ namespace StartScreen
 
         internal sealed class RefreshTimes
         {
-            public DateTimeOffset? Youtube { get; set; }
+            public DateTimeOffset? YouTube { get; set; }
         }
     }
 }

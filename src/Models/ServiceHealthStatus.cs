@@ -17,7 +17,7 @@ namespace StartScreen.Models
         {
             get
             {
-                var statusXml = State == ServiceHealthState.Healthy
+                var text = State == ServiceHealthState.Healthy
                     ? "Service operational"
                     : State == ServiceHealthState.Incident
                         ? "Visual Studio service incident"
@@ -25,7 +25,7 @@ namespace StartScreen.Models
 
                 // Unknown never gets the "Stale - " prefix; a stale Incident reads "Stale - Visual
                 // Studio service incident".
-                return State == ServiceHealthState.Unknown || !IsStale ? statusXml : "Stale - " + statusXml;
+                return State == ServiceHealthState.Unknown || !IsStale ? text : "Stale - " + text;
             }
         }
         public string Details { get; }

@@ -409,7 +409,7 @@ sealed class CopilotHarnessAdapter : IDisposable
             // levels are observed before this throws.
             if (depth > 16) throw new NotSupportedException("The Copilot subagent hierarchy is too deep to observe safely.");
             var owned = new SubscriptionBag();
-            var values = false;
+            var committed = false;
             var active = true;
             var watches = new Dictionary<object, IDisposable>(ReferenceComparer.Instance);
             var queued = new HashSet<object>(ReferenceComparer.Instance);
@@ -453,14 +453,14 @@ sealed class CopilotHarnessAdapter : IDisposable
                 }
                 _owner.NotifyChanged();
             }, coalesce: true));
-            values = true;
+            committed = true;
             return owned;
             }
             finally
             {
                 // If Observe or Connect throws, everything registered so far is released before
                 // the exception propagates.
-                if (!values) owned.Dispose();
+                if (!committed) owned.Dispose();
             }
         }
 
@@ -470,7 +470,7 @@ sealed class CopilotHarnessAdapter : IDisposable
             var confirmation = names.Contains(ContractNamespace + "IBackendChatConfirmation");
             var input = names.Contains(ContractNamespace + "IBackendChatUserInput");
             var owned = new SubscriptionBag();
-            var values = false;
+            var committed = false;
             try
             {
             if (confirmation || input)
@@ -512,12 +512,12 @@ sealed class CopilotHarnessAdapter : IDisposable
                     _owner.NotifyChanged();
                 }));
             }
-            values = true;
+            committed = true;
             return owned;
             }
             finally
             {
-                if (!values) owned.Dispose();
+                if (!committed) owned.Dispose();
             }
         }
 

@@ -38,8 +38,8 @@ namespace StartScreen.Services
                     return null;
                 }
 
-                var protectedBytes = ProtectedData.Unprotect(cached, _entropy, DataProtectionScope.CurrentUser);
-                var snapshot = JsonSerializer.Deserialize<FeedbackSnapshot>(protectedBytes);
+                var payload = ProtectedData.Unprotect(cached, _entropy, DataProtectionScope.CurrentUser);
+                var snapshot = JsonSerializer.Deserialize<FeedbackSnapshot>(payload);
                 cancellationToken.ThrowIfCancellationRequested();
                 // Also rejects a snapshot for another account, for example a file copied or
                 // renamed onto this id, and any ticket with an unknown type or an id that is not

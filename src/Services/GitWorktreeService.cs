@@ -170,7 +170,7 @@ namespace StartScreen.Services
             }).ToList();
             string normalized = NormalizePath(directory);
             GitWorktreeInfo longest = null;
-            int longestPath = -1;
+            int longestLength = -1;
             foreach (var worktree in worktrees)
             {
                 // Git may report forward slashes on Windows, so separators are unified before
@@ -184,10 +184,10 @@ namespace StartScreen.Services
 
                 // With nested worktrees, the deepest one containing the workspace wins. Given C:\r
                 // and C:\r\wt\a, the workspace C:\r\wt\a\src marks C:\r\wt\a.
-                if (path.Length > longestPath)
+                if (path.Length > longestLength)
                 {
                     longest = worktree;
-                    longestPath = path.Length;
+                    longestLength = path.Length;
                 }
             }
             if (longest != null)

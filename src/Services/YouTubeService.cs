@@ -124,7 +124,7 @@ namespace StartScreen.Services
         private void Fetched(DateTime fetchedUtc)
         {
             _fetchedUtc = fetchedUtc;
-            Options.CurrentRefresh = new Options.RefreshTimes { Youtube = new DateTimeOffset(fetchedUtc, TimeSpan.Zero) };
+            Options.CurrentRefresh = new Options.RefreshTimes { YouTube = new DateTimeOffset(fetchedUtc, TimeSpan.Zero) };
         }
 
         internal async Task LoadVideoThumbnailsAsync(List<YouTubeVideo> videos, CancellationToken token)

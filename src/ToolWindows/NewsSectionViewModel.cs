@@ -268,7 +268,7 @@ namespace StartScreen.ToolWindows
             // The last-success time is only advanced for a full live refresh of at least one feed;
             // otherwise SetRefreshState keeps the earlier value.
             SetRefreshState(cached: result.CachedFeeds.Count > 0 || (!result.Success && hasDisplayableContent),
-                stale: !result.Success, @partial: !result.Success && result.FailedFeeds.Count < result.FeedCount,
+                stale: !result.Success, partial: !result.Success && result.FailedFeeds.Count < result.FeedCount,
                 unavailable: IsNewsUnavailable, successfulUtc: result.Success
                 && result.FeedCount > 0 && result.CachedFeeds.Count == 0 ? DateTimeOffset.UtcNow : null);
         }
@@ -284,13 +284,13 @@ namespace StartScreen.ToolWindows
             SetRefreshState(cached: !IsNewsUnavailable, stale: true, unavailable: IsNewsUnavailable);
         }
 
-        private void SetRefreshState(bool cached = false, bool stale = false, bool @partial = false,
+        private void SetRefreshState(bool cached = false, bool stale = false, bool partial = false,
             bool unavailable = false, DateTimeOffset? successfulUtc = null)
         {
             RefreshState.HasRefreshed = true;
             RefreshState.IsCached = cached;
             RefreshState.IsStale = stale;
-            RefreshState.IsPartial = @partial;
+            RefreshState.IsPartial = partial;
             RefreshState.IsUnavailable = unavailable;
             RefreshState.Message = LastNewsRefreshText;
             if (successfulUtc != null)

@@ -290,19 +290,19 @@ internal sealed class VideoSectionViewModel : INotifyPropertyChanged, IDisposabl
                     IsRefreshingYouTube = true;
                     IsYouTubeUnavailable = false;
                     LastYouTubeRefreshText = "";
-                    var sidecar = (await _getCachedVideosAsync(request.Token)).Count > 0;
+                    var hasCachedVideos = (await _getCachedVideosAsync(request.Token)).Count > 0;
                     // A non-forced refresh with a fresh, non-empty cache shows cached state before
                     // downloading.
-                    var activeBeforeDownload = !force && !_isCacheStale() && sidecar;
-                    if (activeBeforeDownload)
+                    var cacheShownBeforeDownload = !force && !_isCacheStale() && hasCachedVideos;
+                    if (cacheShownBeforeDownload)
                         SetRefreshState(cached: true, stale: false,
-                            successfulUtc: Options.CurrentRefresh?.Youtube);
+                            successfulUtc: Options.CurrentRefresh?.YouTube);
                     var videos = await _downloadAsync(!force, request.Token);
                     // YouTubeService returns cached/placeholder content for offline,
                     // transient network, or file-system failures.
-                    var active = activeBeforeDownload || ReferenceEquals(videos,
+                    var cacheShown = cacheShownBeforeDownload || ReferenceEquals(videos,
                         await _getCachedVideosAsync(request.Token));
-                    if (!activeBeforeDownload) active = active || _isCacheStale();
+                    if (!cacheShownBeforeDownload) cacheShown = cacheShown || _isCacheStale();
                     // Returning here skips updating the cards; the finally block still clears the
                     // busy flag.
                     if (request.IsCancellationRequested) return;
@@ -310,13 +310,13 @@ internal sealed class VideoSectionViewModel : INotifyPropertyChanged, IDisposabl
                     var stale = _isCacheStale();
                     // Stale fallback content with no earlier cache triggers a background cache
                     // read that nothing awaits.
-                    if (stale && !sidecar && active)
+                    if (stale && !hasCachedVideos && cacheShown)
                         _getTaskFactory().RunAsync(() => _getCachedVideosAsync(default)).FileAndForget(nameof(VideoSectionViewModel));
                     LastYouTubeRefreshText = stale ? "Unable to refresh content. Showing cached content." :
                         force ? "" : "News is up to date.";
                     SetRefreshState(cached: ReferenceEquals(videos, await _getCachedVideosAsync(request.Token)),
                         stale: stale,
-                        successfulUtc: stale ? null : Options.CurrentRefresh?.Youtube);
+                        successfulUtc: stale ? null : Options.CurrentRefresh?.YouTube);
                 }
             }
             catch (OperationCanceledException) { throw; }

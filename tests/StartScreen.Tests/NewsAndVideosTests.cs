@@ -112,7 +112,7 @@ namespace StartScreen.Tests
             Assert.Equal(new[] { "Second video", "First video" }, fresh.Select(video => video.Title));
             Assert.Equal("https://www.youtube.com/watch?v=a1", fresh[1].Url);
             Assert.Equal("https://i.example.test/a1.jpg", fresh[1].ThumbnailUrl);
-            Assert.Equal(new DateTimeOffset(now), Options.CurrentRefresh.Youtube);
+            Assert.Equal(new DateTimeOffset(now), Options.CurrentRefresh.YouTube);
 
             var cached = await service.ReadCachedVideosAsync(CancellationToken.None);
             Assert.NotSame(fresh, cached);

@@ -43,7 +43,7 @@ namespace StartScreen.Models.DevHub
                 return;
             }
 
-            var previousFlags = new Dictionary<string, T>(StringComparer.Ordinal);
+            var previousByKey = new Dictionary<string, T>(StringComparer.Ordinal);
             foreach (var previous in previousItems)
             {
                 var key = getKey(previous);
@@ -51,13 +51,13 @@ namespace StartScreen.Models.DevHub
                 if (!string.IsNullOrEmpty(key))
                 {
                     // If two previous items share a key, the later one's flag is used.
-                    previousFlags[key] = previous;
+                    previousByKey[key] = previous;
                 }
             }
             foreach (var item in newItems)
             {
                 var key = getKey(item);
-                if (!string.IsNullOrEmpty(key) && previousFlags.TryGetValue(key, out var previous))
+                if (!string.IsNullOrEmpty(key) && previousByKey.TryGetValue(key, out var previous))
                 {
                     // A known item keeps its earlier flag, so a refresh neither sets nor clears
                     // it.
