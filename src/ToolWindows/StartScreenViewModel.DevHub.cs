@@ -150,16 +150,16 @@ namespace StartScreen.ToolWindows
                 Item = item,
                 IsScoped = _scope != null,
                 CopilotSessionId = item.CopilotSessionId,
-                ExecuteActionAsync = id => ExecuteDevHubActionAsync(id, item, item.CopilotSessionId)
+                ExecuteActionAsync = id => ExecuteDevHubActionAsync(id, item)
             };
         }
 
         /// <summary>The card's own action: open the session, the pull request or the web page.</summary>
         internal Task OpenDevHubItemAsync(DevHubWorkItem item) =>
             ExecuteDevHubActionAsync(item.IsCopilot ? PackageIds.DevHubFixWithCopilot : item.IsPullRequest ? PackageIds.DevHubReviewInVisualStudio : PackageIds.DevHubOpenInBrowser,
-                item, item.CopilotSessionId);
+                item);
 
-        private async Task ExecuteDevHubActionAsync(int id, DevHubWorkItem item, string sessionId)
+        private async Task ExecuteDevHubActionAsync(int id, DevHubWorkItem item)
         {
             try
             {
@@ -171,9 +171,9 @@ namespace StartScreen.ToolWindows
                     case PackageIds.DevHubScopeToRepo: SetScope(item.RepoIdentifier); break;
                     case PackageIds.DevHubShowAllRepos: SetScope(null); break;
                     case PackageIds.DevHubReviewInVisualStudio: await _openPullRequestAsync(item.WebUrl); break;
-                    case PackageIds.DevHubFixWithCopilot when sessionId != null:
+                    case PackageIds.DevHubFixWithCopilot when item.CopilotSessionId != null:
                         var copilot = _copilot ?? throw new InvalidOperationException("Copilot activity is not connected.");
-                        copilot.OpenSession(CopilotHarnessHost.FindNavigator(_getNavigatorRegistry()), sessionId);
+                        copilot.OpenSession(CopilotHarnessHost.FindNavigator(_getNavigatorRegistry()), item.CopilotSessionId);
                         break;
                     case PackageIds.DevHubFixWithCopilot:
                     case PackageIds.DevHubNewCopilotChat:
@@ -211,6 +211,5 @@ namespace StartScreen.ToolWindows
             await _getTaskFactory().SwitchToMainThreadAsync(_lifetime.Token);
             RefreshDevHub();
         }
-
     }
 }
